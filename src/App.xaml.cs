@@ -29,11 +29,13 @@ namespace MideVik
             InitializeComponent();
             // Handler mappings are appended here, before any window is created, so every control
             // picks them up.
+#if ANDROID
             var customHandler = new CustomHandlers();
             customHandler.ModifyScrollView();
             customHandler.ModifyEntry();
             customHandler.ModifyButton();
             customHandler.ModifyImageButton();
+#endif
 
             Logger.Init();
             Logger.LoggerEnabled = true;

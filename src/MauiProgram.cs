@@ -55,6 +55,7 @@ public static class MauiProgram
         builder.Services.AddSingleton<IFirebaseAnalyticsService, FirebaseAnalyticsService>();
         builder.Services.AddSingleton<IBleService, BleService>();
         builder.Services.AddSingleton<IPermission, Permission>();
+        builder.Services.AddSingleton<IRotation, RotationService>();
 		return builder;
 	}
 

@@ -243,7 +243,7 @@ namespace MideVik.PageModels {
             ConnectCancellationTokenSource = new CancellationTokenSource();
             var response = await MyDevice.Connect(bleDevice.BleAddress, bleDevice.BleName, ConnectCancellationTokenSource);
 
-            if (response == BleConnectResponseEnum.Success) {
+            if (response == BleConnectResponseEnum.NoError) {
                 // Version strings are cleared so values from the previous device are not shown for
                 // the new one.
                 MyDevice.FirmwareVersion = "";

@@ -2,6 +2,7 @@ using Microsoft.Maui.Graphics;
 using CommunityToolkit.Maui.Behaviors;
 using CommunityToolkit.Maui.Core.Primitives;
 using MideVik.Controllers;
+using MideVik.Controls;
 using MideVik.Models;
 using MideVik.PageModels;
 using Color = Microsoft.Maui.Graphics.Color;
@@ -10,6 +11,16 @@ namespace MideVik.Pages
 {
     public partial class MainPage : BasePage<MainPageModel>
     {
+        private CustomButton LeftInflateImage;
+        private CustomButton LeftDeflateImage;
+        private CustomButton AllInflateImage;
+        private CustomButton AllDeflateImage;
+        private CustomButton RightInflateImage;
+        private CustomButton RightDeflateImage;
+        private Label NameLengthLabel;
+        private Label LeftValueLengthLabel;
+        private Label RightValueLengthLabel;
+
         private void InitializeComponent()
         {
             var settingsButton = new Button { Text = "Settings", VerticalOptions = LayoutOptions.Center };
@@ -73,6 +84,38 @@ namespace MideVik.Pages
             setPointGrid.Add(rightSetPointLabel, 1, 0);
             setPointGrid.Add(rightUnitsLabel, 1, 1);
 
+            // Press-and-hold buttons: Left, All and Right columns, inflate above deflate.
+            var adjustGrid = new Grid
+            {
+                ColumnDefinitions =
+                {
+                    new ColumnDefinition(GridLength.Star),
+                    new ColumnDefinition(GridLength.Star),
+                    new ColumnDefinition(GridLength.Star)
+                },
+                RowDefinitions =
+                {
+                    new RowDefinition(GridLength.Auto),
+                    new RowDefinition(GridLength.Auto)
+                }
+            };
+            adjustGrid.SetBinding(VisualElement.IsEnabledProperty, nameof(MainPageModel.UIEnabled));
+            adjustGrid.SetBinding(VisualElement.OpacityProperty, nameof(MainPageModel.UIOpacity));
+
+            LeftInflateImage = CreateHoldButton("arrow_up", LeftInflateButton_Pressed, LeftInflateButton_Released);
+            LeftDeflateImage = CreateHoldButton("arrow_down", LeftDeflateButton_Pressed, LeftDeflateButton_Released);
+            AllInflateImage = CreateHoldButton("arrow_up", AllInflateButton_Pressed, AllInflateButton_Released);
+            AllDeflateImage = CreateHoldButton("arrow_down", AllDeflateButton_Pressed, AllDeflateButton_Released);
+            RightInflateImage = CreateHoldButton("arrow_up", RightInflateButton_Pressed, RightInflateButton_Released);
+            RightDeflateImage = CreateHoldButton("arrow_down", RightDeflateButton_Pressed, RightDeflateButton_Released);
+
+            adjustGrid.Add(LeftInflateImage, 0, 0);
+            adjustGrid.Add(LeftDeflateImage, 0, 1);
+            adjustGrid.Add(AllInflateImage, 1, 0);
+            adjustGrid.Add(AllDeflateImage, 1, 1);
+            adjustGrid.Add(RightInflateImage, 2, 0);
+            adjustGrid.Add(RightDeflateImage, 2, 1);
+
             var presetGrid = new Grid
             {
                 ColumnSpacing = 10,
@@ -102,6 +145,42 @@ namespace MideVik.Pages
             presetGrid.Add(presetOneTile, 0, 0);
             presetGrid.Add(presetTwoTile, 1, 0);
 
+            // Preset edit panel: name and left and right values, each with its length counter.
+            var presetEditPanel = new VerticalStackLayout { Spacing = 5 };
+            presetEditPanel.SetBinding(VisualElement.IsVisibleProperty, nameof(MainPageModel.IsPresetEditVisible));
+
+            var nameEntry = new CustomEntry { Placeholder = "Preset name" };
+            nameEntry.SetBinding(Entry.TextProperty, nameof(MainPageModel.EditPresetName));
+            nameEntry.TextChanged += PresetNameTextChanged;
+            NameLengthLabel = new Label { HorizontalOptions = LayoutOptions.End };
+
+            var leftValueEntry = new CustomEntry { Placeholder = "Left", Keyboard = Keyboard.Numeric };
+            leftValueEntry.SetBinding(Entry.TextProperty, nameof(MainPageModel.EditPresetLeftValue));
+            leftValueEntry.TextChanged += PresetLeftValueTextChanged;
+            LeftValueLengthLabel = new Label { HorizontalOptions = LayoutOptions.End };
+
+            var rightValueEntry = new CustomEntry { Placeholder = "Right", Keyboard = Keyboard.Numeric };
+            rightValueEntry.SetBinding(Entry.TextProperty, nameof(MainPageModel.EditPresetRightValue));
+            rightValueEntry.TextChanged += PresetRightValueTextChanged;
+            RightValueLengthLabel = new Label { HorizontalOptions = LayoutOptions.End };
+
+            var unitsLabel = new Label();
+            unitsLabel.SetBinding(Label.TextProperty, nameof(MainPageModel.EditPresetUnits));
+
+            var cancelPresetButton = new Button { Text = "Cancel" };
+            cancelPresetButton.SetBinding(Button.CommandProperty, nameof(MainPageModel.CancelPresetCommand));
+            var savePresetButton = new Button { Text = "Save" };
+            savePresetButton.SetBinding(Button.CommandProperty, nameof(MainPageModel.SavePresetCommand));
+
+            presetEditPanel.Children.Add(nameEntry);
+            presetEditPanel.Children.Add(NameLengthLabel);
+            presetEditPanel.Children.Add(leftValueEntry);
+            presetEditPanel.Children.Add(LeftValueLengthLabel);
+            presetEditPanel.Children.Add(rightValueEntry);
+            presetEditPanel.Children.Add(RightValueLengthLabel);
+            presetEditPanel.Children.Add(unitsLabel);
+            presetEditPanel.Children.Add(new HorizontalStackLayout { Spacing = 10, Children = { cancelPresetButton, savePresetButton } });
+
             Content = new ScrollView
             {
                 Content = new VerticalStackLayout
@@ -112,10 +191,24 @@ namespace MideVik.Pages
                     {
                         deviceStatusLabel,
                         setPointGrid,
-                        presetGrid
+                        adjustGrid,
+                        presetGrid,
+                        presetEditPanel
                     }
                 }
             };
+        }
+
+        /// <summary>
+        /// Builds one press-and-hold button. CustomPressed and CustomReleased come from the
+        /// platform's touch handling, so the press lasts as long as the finger stays down.
+        /// </summary>
+        private static CustomButton CreateHoldButton(string image, EventHandler pressed, EventHandler released)
+        {
+            var button = new CustomButton { Source = image, HeightRequest = 48, Aspect = Aspect.AspectFit };
+            button.CustomPressed += pressed;
+            button.CustomReleased += released;
+            return button;
         }
 
         /// <summary>

@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using MideVik.Controls;
 using MideVik.Converters;
+using MideVik.Models;
 using MideVik.PageModels;
 using MideVik.Views;
 
@@ -15,11 +16,16 @@ public partial class SettingsPage : BasePage<SettingsPageModel>
     private CollectionView MenuCollectionView;
     private CollectionView PickerCollectionView;
 
-    public SettingsPage(SettingsPageModel pageModel)
+    public SettingsPage(SettingsPageModel pageModel) : base(pageModel, "")
     {
+        // Builds the page; named elements stay null until this runs.
         InitializeComponent();
 
         BindingContext = pageModel;
+        // Set after InitializeComponent, because MenuCollectionView only exists once the page is
+        // built.
+        MenuCollectionView.ItemTemplate = CreateMenuItemTemplate();
+        PickerCollectionView.ItemTemplate = CreatePickerItemTemplate();
     }
 
     [MemberNotNull(nameof(MenuCollectionView))]
@@ -55,7 +61,7 @@ public partial class SettingsPage : BasePage<SettingsPageModel>
                 FontAttributes = FontAttributes.Bold,
                 FontSize = 20
             };
-            headerLabel.SetBinding(Label.TextProperty, new Binding("Title", converter: new ItemHeaderConverter()));
+            headerLabel.SetBinding(Label.TextProperty, new Binding("Heading", converter: new ItemHeaderConverter()));
 
             return headerLabel;
         });
@@ -259,4 +265,137 @@ public partial class SettingsPage : BasePage<SettingsPageModel>
     /// before the page is built.
     /// </summary>
     private static object GetResource(string key) => Application.Current!.Resources[key];
+
+    private DataTemplate CreateMenuItemTemplate()
+    {
+        // The factory runs once per realized row, so each row gets its own layout, labels and tap
+        // recognizer.
+        return new DataTemplate(() =>
+        {
+            var itemLayout = new StackLayout
+            {
+                Padding = new Thickness(16, 8, 16, 25),
+                Spacing = 12,
+                Orientation = StackOrientation.Horizontal
+            };
+
+            var tapGesture = new TapGestureRecognizer();
+            // The row's BindingContext is the item, so the command is reached through the
+            // CollectionView's BindingContext (the page model) instead.
+            tapGesture.SetBinding(TapGestureRecognizer.CommandProperty,
+                new Binding("BindingContext.MenuSelectedCommand", source: MenuCollectionView));
+            // "." passes the whole item to the command, not one of its properties.
+            tapGesture.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
+            itemLayout.GestureRecognizers.Add(tapGesture);
+
+            var textLayout = new StackLayout
+            {
+                HorizontalOptions = LayoutOptions.FillAndExpand
+            };
+
+            var nameLabel = new Label
+            {
+                Style = FindStyle("DefaultLabel"),
+                FontSize = 18,
+                VerticalTextAlignment = TextAlignment.Center,
+                HorizontalOptions = LayoutOptions.FillAndExpand
+            };
+            nameLabel.SetBinding(Label.TextProperty, nameof(ItemModel.Name));
+            textLayout.Children.Add(nameLabel);
+
+            var detailLabel = new Label
+            {
+                Style = FindStyle("AltLabel"),
+                FontSize = 18,
+                VerticalTextAlignment = TextAlignment.Center,
+                HorizontalOptions = LayoutOptions.FillAndExpand
+            };
+            detailLabel.SetBinding(Label.TextProperty, nameof(ItemModel.Detail));
+            textLayout.Children.Add(detailLabel);
+
+            itemLayout.Children.Add(textLayout);
+
+            var iconLabel = new Label
+            {
+                Style = FindStyle("DefaultLabel"),
+                FontSize = 18,
+                VerticalTextAlignment = TextAlignment.Center,
+                HorizontalTextAlignment = TextAlignment.End
+            };
+            iconLabel.SetBinding(Label.TextProperty, nameof(ItemModel.IconText));
+            // Dynamic, so the icon font follows later changes to the resource.
+            iconLabel.SetDynamicResource(Label.FontFamilyProperty, "MaterialIconFont");
+            // These attached Grid values have no effect while the parent is a horizontal
+            // StackLayout.
+            Grid.SetRow(iconLabel, 0);
+            Grid.SetColumn(iconLabel, 1);
+            itemLayout.Children.Add(iconLabel);
+
+            return itemLayout;
+        });
+    }
+
+    /// <summary>
+    /// Looks in page resources before application resources and returns null if neither has the key
+    /// or the value is not a Style.
+    /// </summary>
+    private Style FindStyle(string key)
+    {
+        if (Resources.TryGetValue(key, out var value))
+            return value as Style;
+        if (Application.Current != null && Application.Current.Resources.TryGetValue(key, out value))
+            return value as Style;
+        return null;
+    }
+
+    private DataTemplate CreatePickerItemTemplate()
+    {
+        return new DataTemplate(() =>
+        {
+            var grid = new Grid
+            {
+                Margin = new Thickness(6, 0, 6, 0)
+            };
+
+            // Define column widths
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(35) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
+            // Trailing 44-unit column stays empty in this template.
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(44) });
+
+            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(30) });
+
+            var iconLabel = new Label
+            {
+                Style = FindStyle("DefaultLabel"),
+                VerticalTextAlignment = TextAlignment.Center,
+                HorizontalTextAlignment = TextAlignment.Center,
+                FontSize = 18
+            };
+            // Dynamic resource, so the icon font changes when the theme swaps its "FALightFont"
+            // entry.
+            iconLabel.SetDynamicResource(Label.FontFamilyProperty, "FALightFont");
+            iconLabel.SetBinding(Label.TextProperty, nameof(ItemModel.IconText));
+            grid.Add(iconLabel);
+
+            var itemTitleLabel = new Label
+            {
+                Style = FindStyle("DefaultLabel"),
+                VerticalTextAlignment = TextAlignment.Center
+            };
+            itemTitleLabel.SetBinding(Label.TextProperty, nameof(ItemModel.Name));
+            grid.Add(itemTitleLabel, 1, 0);
+
+            var tapGestureRecognizer = new TapGestureRecognizer();
+            // Bound to the collection view rather than the row, because each row's BindingContext
+            // is its item; the command lives on the page model that is the collection view's
+            // context.
+            tapGestureRecognizer.SetBinding(TapGestureRecognizer.CommandProperty, new Binding("BindingContext.PickerItemSelectedCommand", source: PickerCollectionView, mode: BindingMode.OneWay));
+            // "." passes the row's own item as the command parameter.
+            tapGestureRecognizer.SetBinding(TapGestureRecognizer.CommandParameterProperty, new Binding("."));
+            itemTitleLabel.GestureRecognizers.Add(tapGestureRecognizer);
+
+            return grid;
+        });
+    }
 }

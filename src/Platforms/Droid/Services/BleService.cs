@@ -298,6 +298,7 @@ namespace MideVik.Platforms.Droid.Services
             var context = Android.App.Application.Context;
 
             LeBroadcastReceiver? leBroadcastReceiver = null;
+            LePairingRequest? lePairingRequest = null;
             try
             {
                 Logger.Event("Initiate connection state: " + commStatsModel.ConnectionState);
@@ -326,15 +327,20 @@ namespace MideVik.Platforms.Droid.Services
                     // Step 1: register for bonding events before starting the bonding process
                     leBroadcastReceiver = new LeBroadcastReceiver(this);
                     IntentFilter filter = new IntentFilter("android.bluetooth.device.action.BOND_STATE_CHANGED");
+                    // The pairing request is answered with the PIN by LePairingRequest.
+                    lePairingRequest = new LePairingRequest(this);
+                    IntentFilter pairingFilter = new IntentFilter(BluetoothDevice.ActionPairingRequest);
                     // From API 33 the export flag is passed. Older versions use the overload
                     // without flags.
                     if (OperatingSystem.IsAndroidVersionAtLeast(33))
                     {
                         context.RegisterReceiver(leBroadcastReceiver, filter, ReceiverFlags.Exported);
+                        context.RegisterReceiver(lePairingRequest, pairingFilter, ReceiverFlags.Exported);
                     }
                     else
                     {
                         context.RegisterReceiver(leBroadcastReceiver, filter);
+                        context.RegisterReceiver(lePairingRequest, pairingFilter);
                     }
 
                     commStatsModel.ConnectionState = ConnectionStateEnum.BLE_STATE_BONDING;
@@ -471,6 +477,7 @@ namespace MideVik.Platforms.Droid.Services
                         if (leBroadcastReceiver != null)
                         {
                             context.UnregisterReceiver(leBroadcastReceiver);
+                            context.UnregisterReceiver(lePairingRequest);
                         }
 
                         leBluetoothGattCallback = null;
