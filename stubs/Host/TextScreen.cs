@@ -147,7 +147,7 @@ public sealed class TextScreen
                 Add($"<{Source(imageButton.Source)}>", enabled, tap: () => { ((IImageButton)imageButton).Pressed(); ((IImageButton)imageButton).Released(); ((IImageButton)imageButton).Clicked(); });
                 return;
             case Button button:
-                Add($"({Label(button.Text)})", enabled, tap: () => { ((IButton)button).Pressed(); ((IButton)button).Released(); ((IButton)button).Clicked(); },
+                Add($"({ButtonText(button.Text)})", enabled, tap: () => { ((IButton)button).Pressed(); ((IButton)button).Released(); ((IButton)button).Clicked(); },
                     press: ((IButton)button).Pressed, release: ((IButton)button).Released);
                 return;
             case RadioButton radio:
@@ -287,7 +287,7 @@ public sealed class TextScreen
     static string Source(ImageSource source) => (source as FileImageSource)?.File ?? "";
 
     /// <summary>A button's text, or the code of its icon-font glyph when it shows only an icon.</summary>
-    static string Label(string text) =>
+    static string ButtonText(string text) =>
         Clean(text) is { Length: > 0 } clean ? clean : string.Join(" ", (text ?? "").Select(c => $"U+{(int)c:X4}"));
 
     /// <summary>Drops icon-font glyphs (private use characters), which a text screen can't show.</summary>
