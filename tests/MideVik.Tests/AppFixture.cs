@@ -1,0 +1,69 @@
+using System.Net;
+using Stubs.Devices;
+using Stubs.Host;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace MideVik.Tests;
+
+/// <summary>
+/// One phone per test run, started as the host starts it, with the simulated manifold and remote
+/// in range and the firmware bucket served on 127.0.0.1:8000.
+/// </summary>
+public sealed class AppFixture : IDisposable
+{
+    public SimulatedManifold Manifold { get; } = new();
+    public SimulatedRemote Remote { get; } = new();
+    public Phone Phone { get; }
+
+    /// <summary>The folder the bucket serves; null makes the bucket unreachable.</summary>
+    public string BucketFolder { get; set; }
+
+    readonly HttpListener bucket = new();
+
+    public AppFixture()
+    {
+        BucketFolder = FirmwareFolder;
+        bucket.Prefixes.Add("http://127.0.0.1:8000/");
+        bucket.Start();
+        _ = Serve();
+
+        SimulatedRadio.Add(Manifold);
+        SimulatedRadio.Add(Remote);
+        Phone = Phone.Start(Path.Combine(Path.GetTempPath(), "midevik-tests-" + Guid.NewGuid().ToString("N")), TextWriter.Null);
+    }
+
+    public static string FirmwareFolder
+    {
+        get
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "firmware")))
+                dir = dir.Parent;
+            return Path.Combine(dir.FullName, "stubs", "firmware");
+        }
+    }
+
+    async Task Serve()
+    {
+        while (bucket.IsListening)
+        {
+            var context = await bucket.GetContextAsync();
+            string file = BucketFolder == null ? null : Path.Combine(BucketFolder, context.Request.Url!.AbsolutePath.TrimStart('/'));
+            if (BucketFolder == null)
+                context.Response.Abort();
+            else if (File.Exists(file))
+                await context.Response.OutputStream.WriteAsync(await File.ReadAllBytesAsync(file));
+            else
+                context.Response.StatusCode = 404;
+            if (BucketFolder != null)
+                context.Response.Close();
+        }
+    }
+
+    public void Dispose() => bucket.Close();
+}
+
+[CollectionDefinition("app")]
+public class AppCollection : ICollectionFixture<AppFixture> { }

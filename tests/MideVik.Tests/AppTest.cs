@@ -1,0 +1,77 @@
+using System.Diagnostics;
+using Stubs.Host;
+using Xunit;
+
+namespace MideVik.Tests;
+
+/// <summary>
+/// Drives the app through the phone's text screen, as a user would.
+/// </summary>
+[Collection("app")]
+public abstract class AppTest
+{
+    protected AppFixture App { get; }
+    protected Phone Phone => App.Phone;
+
+    protected AppTest(AppFixture app)
+    {
+        App = app;
+        Home().Wait();
+    }
+
+    protected Task<string> Screen() => Phone.TextScreen.Render();
+
+    protected async Task Do(string command)
+    {
+        string reply = await Phone.TextScreen.Execute(command);
+        Assert.True(reply == null, $"{command}: {reply}\n{await Screen()}");
+    }
+
+    /// <summary>Waits until the screen shows the text, and returns the screen.</summary>
+    protected async Task<string> WaitFor(string text, int seconds = 20)
+    {
+        var watch = Stopwatch.StartNew();
+        string screen;
+        while (!(screen = await Screen()).Contains(text))
+        {
+            if (watch.Elapsed > TimeSpan.FromSeconds(seconds))
+                Assert.Fail($"'{text}' not shown within {seconds} s:\n{screen}");
+            await Task.Delay(100);
+        }
+        return screen;
+    }
+
+    protected static async Task WaitUntil(Func<bool> condition, int seconds = 20)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(seconds), "condition not met in time");
+            await Task.Delay(100);
+        }
+    }
+
+    /// <summary>Answers what is open (the permission prompt is allowed) and goes back to the main page.</summary>
+    protected async Task Home()
+    {
+        while (Phone.TopDialog != null)
+            Phone.Answer(true);
+        await Phone.OnMain(() => Shell.Current.Navigation.PopToRootAsync(false));
+        await WaitFor("=== MainPage ===");
+        while (Phone.TopDialog != null)
+            Phone.Answer(true);
+    }
+
+    /// <summary>Connects the manifold from the device list unless it is connected, and waits for its values.</summary>
+    protected async Task ConnectManifold()
+    {
+        if ((await Screen()).Contains("Connected to " + App.Manifold.Name))
+            return;
+        await Do("tap Settings");
+        await Do("tap Devices");
+        await WaitFor(App.Manifold.Name + " | Tap to connect");
+        await Do("tap " + App.Manifold.Name);
+        await WaitFor("Connected to " + App.Manifold.Name);
+        await WaitFor(" psi |");
+    }
+}
