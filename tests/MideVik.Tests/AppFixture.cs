@@ -9,7 +9,8 @@ namespace MideVik.Tests;
 
 /// <summary>
 /// One phone per test run, started as the host starts it, with the simulated manifold and remote
-/// in range and the firmware bucket served on 127.0.0.1:8000.
+/// in range and the firmware bucket served on a free port of 127.0.0.1, which the app's
+/// FirmwareBucketUrl setting is pointed at.
 /// </summary>
 public sealed class AppFixture : IDisposable
 {
@@ -25,7 +26,12 @@ public sealed class AppFixture : IDisposable
     public AppFixture()
     {
         BucketFolder = FirmwareFolder;
-        bucket.Prefixes.Add("http://127.0.0.1:8000/");
+        var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        string url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), $"{{ \"FirmwareBucketUrl\": \"{url}\" }}");
+        bucket.Prefixes.Add(url);
         bucket.Start();
         _ = Serve();
 
