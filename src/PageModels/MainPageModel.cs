@@ -51,14 +51,14 @@ public partial class MainPageModel : BasePageModel
     {
         MessagingCenter.Subscribe<BleManager, BleDeviceModel>(this, BleManager.MC_DEVICE_CONNECTED, async (sender, device) =>
         {
-            UpdateConnectionState();
+            UpdateConnectionState(true);
             if (!await MyDevice.UpdateDevice())
                 await DisplayAlert("", "Error downloading device settings.", "OK");
         });
         MessagingCenter.Subscribe<BleManager>(this, BleManager.MC_DEVICE_DISCONNECTED, sender =>
         {
             StopHolding();
-            UpdateConnectionState();
+            UpdateConnectionState(false);
         });
         MessagingCenter.Subscribe<BleManager, UpdatedChar>(this, BleManager.MC_UPDATED_CHARACTERISTIC, (sender, updatedChar) =>
         {
@@ -72,7 +72,7 @@ public partial class MainPageModel : BasePageModel
     /// </summary>
     public override async Task OnAppearingAsync()
     {
-        UpdateConnectionState();
+        UpdateConnectionState(MyDevice.IsConnected());
         RefreshPressures();
 
         if (startedScanning)
@@ -85,10 +85,9 @@ public partial class MainPageModel : BasePageModel
         BleManager.sharedInstance.StartScanning();
     }
 
-    void UpdateConnectionState()
+    void UpdateConnectionState(bool connected)
     {
-        bool connected = MyDevice.IsConnected();
-        DeviceStatus = connected ? $"Connected to {MyDevice.BleName}" : MyDevice.IsConnecting() ? "Connecting" : "Not connected";
+        DeviceStatus = connected ? $"Connected to {MyDevice.BleName}" : "Not connected";
         UIEnabled = connected;
         UIOpacity = connected ? 1 : 0.4;
     }

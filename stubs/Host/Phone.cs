@@ -68,6 +68,8 @@ public sealed class Phone
             phone.activity = new MideVik.MainActivity();
             phone.activity.PerformCreate(null);
             phone.Window = (Window)phone.activity.MauiWindow;
+            // The window's page gets a handler as the renderer would give it, so alerts can show.
+            phone.Window.Page.Handler = new PageHandler(phone.Window.Handler.MauiContext);
             ((IWindow)phone.Window).Created();
             ((IWindow)phone.Window).Activated();
 
@@ -120,24 +122,32 @@ public sealed class Phone
         get { lock (dialogs) return dialogs.LastOrDefault(); }
     }
 
-    /// <summary>Taps the top dialog's accept (true) or cancel (false) button.</summary>
+    /// <summary>
+    /// Taps the top dialog's accept button (true), or its cancel button (false); "ok" on a dialog
+    /// with only one button taps that button.
+    /// </summary>
     public bool Answer(bool accept)
     {
         Dialog dialog;
         lock (dialogs)
         {
             dialog = dialogs.LastOrDefault();
-            if (dialog == null || (!accept && dialog.Cancel == null))
+            if (dialog == null || (!accept && (dialog.Accept == null || dialog.Cancel == null)))
                 return false;
             dialogs.Remove(dialog);
         }
-        dialog.Answer.SetResult(accept);
+        dialog.Answer.SetResult(accept && dialog.Accept != null);
         return true;
     }
+
+    public bool Asleep { get; private set; }
 
     /// <summary>The home button: the app goes to the background.</summary>
     public Task Sleep() => OnMain(() =>
     {
+        if (Asleep)
+            return;
+        Asleep = true;
         ((IWindow)Window).Deactivated();
         ((IWindow)Window).Stopped();
     });
@@ -145,12 +155,26 @@ public sealed class Phone
     /// <summary>The app is brought back to the foreground.</summary>
     public Task Resume() => OnMain(() =>
     {
+        if (!Asleep)
+            return;
+        Asleep = false;
         ((IWindow)Window).Resumed();
         ((IWindow)Window).Activated();
     });
 
     /// <summary>The hardware back key: the page may take it, else the shell goes back one page.</summary>
     public Task Back() => OnMain(() => ((IWindow)Window).BackButtonClicked());
+
+    /// <summary>A page's handler with no native view to render: it gives the page its MauiContext.</summary>
+    sealed class PageHandler : Microsoft.Maui.Handlers.ViewHandler<IView, object>
+    {
+        public PageHandler(IMauiContext context) : base(new PropertyMapper<IView>())
+        {
+            SetMauiContext(context);
+        }
+
+        protected override object CreatePlatformView() => new object();
+    }
 
     /// <summary>The services the window's MauiContext answers: the app's, and the phone's alert dialog.</summary>
     internal sealed class WindowServices : IServiceProvider, IKeyedServiceProvider

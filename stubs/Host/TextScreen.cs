@@ -106,7 +106,8 @@ public sealed class TextScreen
         }
         var dialog = phone.TopDialog;
         if (dialog != null)
-            output.AppendLine($"*** {dialog.Title} {dialog.Message}".TrimEnd() + $"  [ok: {dialog.Accept}]" + (dialog.Cancel != null ? $" [cancel: {dialog.Cancel}]" : ""));
+            output.AppendLine($"*** {dialog.Title} {dialog.Message}".Replace("***  ", "*** ").TrimEnd() + $"  [ok: {dialog.Accept ?? dialog.Cancel}]"
+                + (dialog.Accept != null && dialog.Cancel != null ? $" [cancel: {dialog.Cancel}]" : ""));
         return output.ToString();
     }
 

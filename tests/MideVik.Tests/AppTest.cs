@@ -62,13 +62,27 @@ public abstract class AppTest
             Phone.Answer(true);
     }
 
+    protected async Task<string> OpenDeviceList()
+    {
+        await Do("tap Settings");
+        await Do("tap Devices");
+        return await WaitFor("=== DeviceListPage ===");
+    }
+
+    /// <summary>Drops any connection, as a tap on the connected device in the list does.</summary>
+    protected async Task Disconnect()
+    {
+        await await Phone.OnMain(() => MideVik.Services.BleManager.sharedInstance.ConnectedDevice.Disconnect());
+        await WaitUntil(() => !App.Manifold.IsConnected && !App.Remote.IsConnected);
+    }
+
     /// <summary>Connects the manifold from the device list unless it is connected, and waits for its values.</summary>
     protected async Task ConnectManifold()
     {
         if ((await Screen()).Contains("Connected to " + App.Manifold.Name))
             return;
-        await Do("tap Settings");
-        await Do("tap Devices");
+        await Disconnect();
+        await OpenDeviceList();
         await WaitFor(App.Manifold.Name + " | Tap to connect");
         await Do("tap " + App.Manifold.Name);
         await WaitFor("Connected to " + App.Manifold.Name);

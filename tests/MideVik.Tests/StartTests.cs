@@ -2,16 +2,40 @@ using Xunit;
 
 namespace MideVik.Tests;
 
-public class StartTests : AppTest
+/// <summary>Starting the app the README's way, each run in its own process.</summary>
+public class StartTests
 {
-    public StartTests(AppFixture app) : base(app) { }
+    static string NewFolder() => Path.Combine(Path.GetTempPath(), "midevik-start-" + Guid.NewGuid().ToString("N"));
 
     [Fact]
-    public async Task ConnectFromTheDeviceList()
+    public async Task TheLastConnectedManifoldIsReconnectedAtTheNextStart()
     {
-        await ConnectManifold();
-        var screen = await Screen();
-        Assert.Contains("80", screen);
-        Assert.Contains("60 psi", screen);
+        string folder = NewFolder();
+        using (var first = new HostProcess(folder))
+        {
+            await first.WaitFor("Allow MideVik");
+            first.Send("ok");
+            first.Send("tap Settings");
+            first.Send("tap Devices");
+            await first.WaitFor("MideVik-4F21 | Tap to connect");
+            first.Send("tap MideVik-4F21");
+            await first.WaitFor("Connected to MideVik-4F21");
+        }
+
+        using var second = new HostProcess(folder);
+        await second.WaitFor("Allow MideVik");
+        second.Send("ok");
+        await second.WaitFor("Connected to MideVik-4F21");
+        await second.WaitFor("60 psi | | | 60 psi");
+    }
+
+    [Fact]
+    public async Task ARefusedBluetoothPermissionIsReportedAndNothingIsScanned()
+    {
+        using var host = new HostProcess(NewFolder());
+        await host.WaitFor("Allow MideVik");
+        host.Send("cancel");
+        await host.WaitFor("*** Error requesting BLE permission");
+        Assert.DoesNotContain("Scanning started", File.ReadAllText(Path.Combine(host.Folder, "logcat.txt")));
     }
 }

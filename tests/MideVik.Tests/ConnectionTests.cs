@@ -1,0 +1,86 @@
+using MideVik.Helpers;
+using MideVik.Interfaces;
+using Stubs.Devices;
+using Xunit;
+
+namespace MideVik.Tests;
+
+public class ConnectionTests : AppTest
+{
+    public ConnectionTests(AppFixture app) : base(app) { }
+
+    static IBleService Ble => ServiceHelper.GetService<IBleService>();
+
+    [Fact]
+    public async Task ConnectFromTheDeviceListAndDisconnectByTappingIt()
+    {
+        await ConnectManifold();
+        var screen = await Screen();
+        Assert.Contains("80", screen);
+        Assert.Contains("60 psi | | | 60 psi", screen);
+        Assert.DoesNotContain(App.Remote.Name, await OpenDeviceList());
+
+        await Do("tap " + App.Manifold.Name + " | Connected");
+        await WaitFor(App.Manifold.Name + " | Tap to connect");
+        await WaitUntil(() => !App.Manifold.IsConnected);
+    }
+
+    [Fact]
+    public async Task CancelStopsAConnect()
+    {
+        await Disconnect();
+        await OpenDeviceList();
+        await WaitFor(App.Manifold.Name + " | Tap to connect");
+        await Do("tap " + App.Manifold.Name);
+        await WaitFor("(Cancel)");
+        await Do("tap Cancel");
+        await WaitUntil(() => !App.Manifold.IsConnected && !Ble.CommStatsModel().IsConnected());
+        Assert.Null(Phone.TopDialog);
+        Assert.DoesNotContain("Connected to", await Screen());
+    }
+
+    [Fact]
+    public async Task ARefusedPairingGivesItsAlertAndScanningResumes()
+    {
+        await Disconnect();
+        await OpenDeviceList();
+        SimulatedRadio.ForgetBonds();
+        App.Manifold.PairingMode = false;
+        try
+        {
+            await WaitFor(App.Manifold.Name + " | Tap to connect");
+            await Do("tap " + App.Manifold.Name);
+            await WaitFor("*** Error Connecting Please ensure that the device is in pairing mode");
+            Assert.True(Ble.CommStatsModel().IsScanning);
+            await Do("ok");
+            await WaitFor(App.Manifold.Name + " | Error connecting");
+        }
+        finally
+        {
+            App.Manifold.PairingMode = true;
+        }
+    }
+
+    [Fact]
+    public async Task SleepOver30sDisconnectsAndResumeReconnects()
+    {
+        await ConnectManifold();
+        await Phone.Sleep();
+        await WaitUntil(() => !App.Manifold.IsConnected, 40);
+        Assert.NotEqual(0, Ble.CommStatsModel().RSSI);
+        await Phone.Resume();
+        await WaitFor("Connected to " + App.Manifold.Name);
+    }
+
+    [Fact]
+    public async Task ResumeWithin30sKeepsTheConnection()
+    {
+        await ConnectManifold();
+        await Phone.Sleep();
+        await Task.Delay(1000);
+        await Phone.Resume();
+        await Task.Delay(31000);
+        Assert.True(App.Manifold.IsConnected);
+        Assert.Contains("Connected to " + App.Manifold.Name, await Screen());
+    }
+}
