@@ -51,12 +51,13 @@ public abstract class AppTest
         }
     }
 
-    /// <summary>Answers what is open (the permission prompt is allowed) and goes back to the main page.</summary>
+    /// <summary>Answers what is open (the permission prompt is allowed) and goes back to the main page, as its back buttons do.</summary>
     protected async Task Home()
     {
         while (Phone.TopDialog != null)
             Phone.Answer(true);
-        await Phone.OnMain(() => Shell.Current.Navigation.PopToRootAsync(false));
+        while (!(await Screen()).StartsWith("=== MainPage ==="))
+            await await Phone.OnMain(() => Shell.Current.GoToAsync(".."));
         await WaitFor("=== MainPage ===");
         while (Phone.TopDialog != null)
             Phone.Answer(true);
@@ -79,13 +80,15 @@ public abstract class AppTest
     /// <summary>Connects the manifold from the device list unless it is connected, and waits for its values.</summary>
     protected async Task ConnectManifold()
     {
-        if ((await Screen()).Contains("Connected to " + App.Manifold.Name))
+        if (App.Manifold.IsConnected && (await Screen()).Contains("Connected to " + App.Manifold.Name))
             return;
         await Disconnect();
         await OpenDeviceList();
         await WaitFor(App.Manifold.Name + " | Tap to connect");
         await Do("tap " + App.Manifold.Name);
         await WaitFor("Connected to " + App.Manifold.Name);
-        await WaitFor(" psi |");
+        // The app has read the device once its last preset shows the device's values.
+        var device = MideVik.Services.BleManager.sharedInstance.ConnectedDevice;
+        await WaitUntil(() => (device.PresetThree.Pressure.LeftValue, device.PresetThree.Pressure.RightValue) == App.Manifold.GetPresetPsi(3));
     }
 }

@@ -14,10 +14,12 @@ public class ConnectionTests : AppTest
     [Fact]
     public async Task ConnectFromTheDeviceListAndDisconnectByTappingIt()
     {
+        App.Manifold.SetPointPsi = (82, 84);
+        App.Manifold.SetPresetPsi(1, 61, 63);
+        await Disconnect();
         await ConnectManifold();
-        var screen = await Screen();
-        Assert.Contains("80", screen);
-        Assert.Contains("60 psi | | | 60 psi", screen);
+        await WaitFor("82\npsi\n84\npsi");
+        await WaitFor("61 psi | | | 63 psi");
         Assert.DoesNotContain(App.Remote.Name, await OpenDeviceList());
 
         await Do("tap " + App.Manifold.Name + " | Connected");
