@@ -1,6 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MideVik.Controllers;
+using MideVik.Helpers;
+using MideVik.Interfaces;
 using MideVik.Models;
 using MideVik.Pages;
 using MideVik.Services;
@@ -68,7 +70,8 @@ public partial class MainPageModel : BasePageModel
     }
 
     /// <summary>
-    /// The first time, asks for the BLE permission and scans for the saved reconnect target.
+    /// The first time, applies the saved screen lock, asks for the BLE permission and scans for the
+    /// saved reconnect target.
     /// </summary>
     public override async Task OnAppearingAsync()
     {
@@ -77,6 +80,7 @@ public partial class MainPageModel : BasePageModel
 
         if (startedScanning)
             return;
+        ServiceHelper.GetService<IRotation>().SetRotation(AppPreferences.ScreenLock);
         if (!await BleManager.sharedInstance.RequestPermission())
             return;
         startedScanning = true;

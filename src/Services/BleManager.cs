@@ -58,8 +58,7 @@ namespace MideVik.Services
         public const byte MaxRetries = 7;
 
         /// <summary>
-        /// Checked by GetBleLock and cleared by ReleaseBleLock; nothing in this class sets it to
-        /// true.
+        /// Set by GetBleLock and cleared by ReleaseBleLock, so one read or query runs at a time.
         /// </summary>
         private bool DeviceBusy;
         private bool QueryReceived;
@@ -168,8 +167,7 @@ namespace MideVik.Services
                         return null;
                     }
                 }
-                // The success path returns without calling ReleaseBleLock, unlike the timeout and
-                // exception paths.
+                ReleaseBleLock();
                 return QueryBytes;
             }
             catch (Exception ex)
@@ -204,7 +202,7 @@ namespace MideVik.Services
 
         /// <summary>
         /// Polls DeviceBusy up to 1000 times at 1 ms delays, returning false when it stays set, and
-        /// true once it is clear.
+        /// taking the lock once it is clear.
         /// </summary>
         private async Task<bool> GetBleLock()
         {
@@ -218,7 +216,8 @@ namespace MideVik.Services
                     return false;
                 }
             }
-            return !DeviceBusy;
+            DeviceBusy = true;
+            return true;
         }
 
         private void ReleaseBleLock()

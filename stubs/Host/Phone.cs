@@ -21,6 +21,7 @@ public sealed class Phone
     readonly List<Dialog> dialogs = new();
     readonly TextWriter screen;
     MideVik.MainActivity activity;
+    internal Android.App.Activity Activity => activity;
 
     public TextScreen TextScreen { get; }
     public string Folder { get; }

@@ -97,7 +97,9 @@ public sealed class TextScreen
         targets = new List<Target>();
         output = new StringBuilder();
         var page = Shell.Current?.CurrentPage ?? phone.Window.Page;
-        output.AppendLine($"=== {page?.GetType().Name} ===");
+        var requested = Microsoft.Maui.ApplicationModel.Platform.CurrentActivity?.RequestedOrientation ?? Android.Content.PM.ScreenOrientation.Unspecified;
+        string orientation = requested is Android.Content.PM.ScreenOrientation.Portrait or Android.Content.PM.ScreenOrientation.Landscape ? $" (screen locked: {requested})" : "";
+        output.AppendLine($"=== {page?.GetType().Name} ==={orientation}");
         if (page is ContentPage contentPage)
         {
             if (Shell.GetTitleView(contentPage) is View titleView)
@@ -221,7 +223,7 @@ public sealed class TextScreen
             if (spanTap != null)
             {
                 targets.Add(new Target { Text = Clean(span.Text), Enabled = enabled, Tap = () => SendTapped(spanTap, label) });
-                line.Append($"[{targets.Count}] ");
+                line.Append($" [{targets.Count}] ");
             }
             line.Append(Clean(span.Text));
         }

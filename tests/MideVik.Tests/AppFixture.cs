@@ -35,7 +35,6 @@ public sealed class AppFixture : IDisposable
         bucket.Start();
         _ = Serve();
 
-        Manifold.SetPresetPsi(3, 40, 45);
         SimulatedRadio.Add(Manifold);
         SimulatedRadio.Add(Remote);
         Phone = Phone.Start(Path.Combine(Path.GetTempPath(), "midevik-tests-" + Guid.NewGuid().ToString("N")), TextWriter.Null);

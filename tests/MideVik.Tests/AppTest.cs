@@ -77,17 +77,20 @@ public abstract class AppTest
         await WaitUntil(() => !App.Manifold.IsConnected && !App.Remote.IsConnected);
     }
 
-    /// <summary>Connects the manifold from the device list unless it is connected, and waits for its values.</summary>
+    static int connections;
+
+    /// <summary>Connects the manifold from the device list unless it is connected, and waits until the app has read it.</summary>
     protected async Task ConnectManifold()
     {
         if (App.Manifold.IsConnected && (await Screen()).Contains("Connected to " + App.Manifold.Name))
             return;
+        // The app reads preset three last: a value new to it tells when the reading is done.
+        App.Manifold.SetPresetPsi(3, 20 + ++connections, 45);
         await Disconnect();
         await OpenDeviceList();
         await WaitFor(App.Manifold.Name + " | Tap to connect");
         await Do("tap " + App.Manifold.Name);
         await WaitFor("Connected to " + App.Manifold.Name);
-        // The app has read the device once its last preset shows the device's values.
         var device = MideVik.Services.BleManager.sharedInstance.ConnectedDevice;
         await WaitUntil(() => (device.PresetThree.Pressure.LeftValue, device.PresetThree.Pressure.RightValue) == App.Manifold.GetPresetPsi(3));
     }
