@@ -52,6 +52,9 @@ public partial class MainPageModel : BasePageModel
         MessagingCenter.Subscribe<BleManager, BleDeviceModel>(this, BleManager.MC_DEVICE_CONNECTED, async (sender, device) =>
         {
             UpdateConnectionState(true);
+            // A running firmware update reconnects on its own and reads the device itself.
+            if (Shell.Current?.CurrentPage?.BindingContext is FirmwarePageModel { IsProgrammingFirmware: true })
+                return;
             if (!await MyDevice.UpdateDevice())
                 await DisplayAlert("", "Error downloading device settings.", "OK");
         });
