@@ -18,8 +18,27 @@ public sealed class AppFixture : IDisposable
     public SimulatedRemote Remote { get; } = new();
     public Phone Phone { get; }
 
-    /// <summary>The folder the bucket serves; null makes the bucket unreachable.</summary>
-    public string BucketFolder { get; set; }
+    /// <summary>
+    /// The folder the bucket serves; null makes the bucket unreachable: it stops listening (an
+    /// aborted response of the managed HttpListener still reaches the client as an empty 200).
+    /// </summary>
+    public string BucketFolder
+    {
+        get => bucketFolder;
+        set
+        {
+            bucketFolder = value;
+            if (value == null)
+                bucket.Stop();
+            else if (!bucket.IsListening && bucket.Prefixes.Count > 0)
+            {
+                bucket.Start();
+                _ = Serve();
+            }
+        }
+    }
+
+    string bucketFolder;
 
     readonly HttpListener bucket = new();
 
