@@ -51,9 +51,16 @@ public abstract class AppTest
         }
     }
 
-    /// <summary>Answers what is open (the permission prompt is allowed) and goes back to the main page, as its back buttons do.</summary>
+    /// <summary>
+    /// Lets the app finish what it still does with the device (its reads take BleManager's lock),
+    /// then answers what is open (the permission prompt is allowed) and goes back to the main page,
+    /// as its back buttons do.
+    /// </summary>
     protected async Task Home()
     {
+        var busy = typeof(MideVik.Services.BleManager).GetField("DeviceBusy", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!;
+        for (int quiet = 0; quiet < 5; quiet = (bool)busy.GetValue(MideVik.Services.BleManager.sharedInstance)! ? 0 : quiet + 1)
+            await Task.Delay(100);
         while (Phone.TopDialog != null)
             Phone.Answer(true);
         while (!(await Screen()).StartsWith("=== MainPage ==="))

@@ -14,6 +14,7 @@ public class SettingsTests : AppTest
     [Fact]
     public async Task TheMenuOpensEachPageAndEachBackButtonReturns()
     {
+        await Disconnect();
         await Do("tap Settings");
         foreach (var (item, page) in new[] { ("Devices", "DeviceListPage"), ("Firmware Update", "FirmwarePage"), ("Troubleshoot", "TroubleshootPage"),
             ("Settings", "SettingsPage"), ("About", "AboutPage"), ("Help", "WebViewPage") })
