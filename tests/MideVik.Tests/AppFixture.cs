@@ -76,14 +76,11 @@ public sealed class AppFixture : IDisposable
         {
             var context = await bucket.GetContextAsync();
             string file = BucketFolder == null ? null : Path.Combine(BucketFolder, context.Request.Url!.AbsolutePath.TrimStart('/'));
-            if (BucketFolder == null)
-                context.Response.Abort();
-            else if (File.Exists(file))
+            if (file != null && File.Exists(file))
                 await context.Response.OutputStream.WriteAsync(await File.ReadAllBytesAsync(file));
             else
                 context.Response.StatusCode = 404;
-            if (BucketFolder != null)
-                context.Response.Close();
+            context.Response.Close();
         }
     }
 
