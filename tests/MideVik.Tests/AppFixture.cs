@@ -84,7 +84,18 @@ public sealed class AppFixture : IDisposable
         }
     }
 
-    public void Dispose() => bucket.Close();
+    public void Dispose()
+    {
+        bucket.Close();
+        try
+        {
+            Directory.Delete(Phone.Folder, true);
+        }
+        catch (IOException)
+        {
+            // The app may still be writing its log; the folder is left for the system to clear.
+        }
+    }
 }
 
 [CollectionDefinition("app")]

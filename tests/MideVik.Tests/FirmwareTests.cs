@@ -34,6 +34,8 @@ public class FirmwareTests : AppTest
         App.Manifold.BootloaderVersion = (1, 0);
         App.Remote.AppVersion = (2, 0);
         App.Remote.BootloaderVersion = (1, 0);
+        if (App.BucketFolder?.Contains("midevik-bucket-") == true)
+            Directory.Delete(App.BucketFolder, true);
         App.BucketFolder = AppFixture.FirmwareFolder;
     }
 

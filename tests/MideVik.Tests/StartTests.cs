@@ -3,9 +3,17 @@ using Xunit;
 namespace MideVik.Tests;
 
 /// <summary>Starting the app the README's way, each run in its own process.</summary>
-public class StartTests
+public sealed class StartTests : IDisposable
 {
-    static string NewFolder() => Path.Combine(Path.GetTempPath(), "midevik-start-" + Guid.NewGuid().ToString("N"));
+    readonly List<string> folders = new();
+
+    string NewFolder()
+    {
+        folders.Add(Path.Combine(Path.GetTempPath(), "midevik-start-" + Guid.NewGuid().ToString("N")));
+        return folders[^1];
+    }
+
+    public void Dispose() => folders.ForEach(folder => Directory.Delete(folder, true));
 
     [Fact]
     public async Task TheLastConnectedManifoldIsReconnectedAtTheNextStart()
