@@ -204,14 +204,22 @@ namespace MideVik.Firmware
                 bootloaderParser.ParseData();
             }
 
-            if (includeBootloader)
+            // The programmer stays busy until the writes end, normally or by an exception.
+            try
             {
-                Logger.Debug("Flashing bootloader");
-                await WriteFirmware(bootloaderParser, true, MyProgress, cancellationTokenSource);
-            }
+                if (includeBootloader)
+                {
+                    Logger.Debug("Flashing bootloader");
+                    await WriteFirmware(bootloaderParser, true, MyProgress, cancellationTokenSource);
+                }
             
-            Logger.Debug("Flashing application");
-            await WriteFirmware(applicationParser, false, MyProgress, cancellationTokenSource);
+                Logger.Debug("Flashing application");
+                await WriteFirmware(applicationParser, false, MyProgress, cancellationTokenSource);
+            }
+            finally
+            {
+                isBusy = false;
+            }
 
             watch.Stop();
             Logger.Debug($"Elapsed={watch.Elapsed}");
@@ -231,8 +239,10 @@ namespace MideVik.Firmware
                 Progress = IncludeBootloader && !isBootloader ? 0.53f : 0.03f
             });
 
+            // A cancelled write leaves the update unfinished, so it is reported as failed.
             if (cancellationTokenSource.IsCancellationRequested)
             {
+                FirmwareUpdateFailed = true;
                 isBusy = false;
                 return;
             }
@@ -311,7 +321,12 @@ namespace MideVik.Firmware
             // wait is skipped. A bootloader flash always waits, because the application still has
             // to be sent.
             bool skipReconnect = IsRemote && !isBootloader;
-            await ResetConnection(skipReconnect);
+            // After the application is flashed the device must come back running it; after the
+            // bootloader it may stay in the bootloader, because the application is sent next.
+            if (!await ResetConnection(skipReconnect) && !isBootloader)
+            {
+                FirmwareUpdateFailed = true;
+            }
         }
 
         private async Task StartBootloader()

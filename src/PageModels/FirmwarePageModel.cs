@@ -112,7 +112,7 @@ public partial class FirmwarePageModel : BasePageModel
             if (!IsRemote)
                 await MyDevice.UpdateDevice();
             includeBootloader = IsNewer(NewBootloaderVersion, MyDevice.BootloaderVersion);
-            await DisplayAlert("", "Firmware update complete.", "OK");
+            await DisplayAlert("", Status == "Failed" ? "Firmware update failed." : "Firmware update complete.", "OK");
         }
         catch (Exception ex)
         {

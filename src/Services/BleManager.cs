@@ -266,10 +266,10 @@ namespace MideVik.Services
             // case and Equals is case sensitive.
             if (uuid.ToUpper().Equals(PresetAndUsageDataUuid))
             {
-                QueryReceived = true;
-                // This is the reply that ends the PerformQuery wait; it is also passed on to
-                // screens below like any other update.
+                // This is the reply that ends the PerformQuery wait, kept before the flag is set;
+                // it is also passed on to screens below like any other update.
                 QueryBytes = bytes;
+                QueryReceived = true;
             }
             // Messages are sent on the main thread because the subscribers are screens.
             MainThread.BeginInvokeOnMainThread(() =>

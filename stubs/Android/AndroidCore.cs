@@ -112,7 +112,8 @@ namespace Android.Content
     public abstract class BroadcastReceiver : Java.Lang.Object
     {
         public abstract void OnReceive(Context context, Intent intent);
-        public void ClearAbortBroadcast() { }
+        /// <summary>Keeps an ordered broadcast from later receivers; no system receiver is here to keep it from.</summary>
+        public void AbortBroadcast() { }
     }
 }
 

@@ -60,6 +60,7 @@ namespace Android.Bluetooth
 
         /// <summary>Classic (BR/EDR) inquiry: the simulated devices are LE only, so it finds nothing.</summary>
         public bool StartDiscovery() => true;
+        public bool CancelDiscovery() => true;
 
         /// <summary>One object per address; the address must be upper-case "XX:XX:XX:XX:XX:XX" as on Android.</summary>
         public BluetoothDevice GetRemoteDevice(string address)
@@ -557,6 +558,8 @@ namespace Android.Bluetooth
     public sealed class BluetoothGattDescriptor : Java.Lang.Object
     {
         public static IList<byte> EnableNotificationValue => Array.AsReadOnly(new byte[] { 0x01, 0x00 });
+        public static IList<byte> EnableIndicationValue => Array.AsReadOnly(new byte[] { 0x02, 0x00 });
+        public static IList<byte> DisableNotificationValue => Array.AsReadOnly(new byte[] { 0x00, 0x00 });
 
         internal BluetoothGattDescriptor(BluetoothGattCharacteristic characteristic, UUID uuid)
         {

@@ -1,5 +1,6 @@
 using MideVik.Helpers;
 using MideVik.Interfaces;
+using MideVik.Services;
 using Stubs.Devices;
 using Xunit;
 
@@ -42,7 +43,7 @@ public class ConnectionTests : AppTest
     }
 
     [Fact]
-    public async Task ARefusedPairingGivesAnAlertAndScanningResumes()
+    public async Task ARefusedPairingGivesThePairingAlertWithoutALinkAndScanningResumes()
     {
         await Disconnect();
         await OpenDeviceList();
@@ -51,9 +52,11 @@ public class ConnectionTests : AppTest
         try
         {
             await WaitFor(App.Manifold.Name + " | Tap to connect");
+            int drops = Ble.CommStatsModel().Disconnect;
             await Do("tap " + App.Manifold.Name);
-            // The manifold drops the unbonded link: the alert is the pairing one or the general one, by timing.
-            await WaitFor("*** Error Connecting");
+            // The refused bond is not taken for a bond: no link is tried, and the wait for the bond runs out.
+            await WaitFor("*** Error Connecting Please ensure that the device is in pairing mode.", 45);
+            Assert.Equal(drops, Ble.CommStatsModel().Disconnect);
             Assert.True(Ble.CommStatsModel().IsScanning);
             await Do("ok");
             await WaitFor(App.Manifold.Name + " | Error connecting");
@@ -62,6 +65,17 @@ public class ConnectionTests : AppTest
         {
             App.Manifold.PairingMode = true;
         }
+    }
+
+    [Fact]
+    public async Task TwoQueriesAtOnceEachGetTheirOwnReply()
+    {
+        await ConnectManifold();
+        App.Manifold.SetPresetPsi(1, 61, 62);
+        App.Manifold.SetPresetPsi(2, 71, 72);
+        var replies = await await Phone.OnMain(() => Task.WhenAll(BleManager.sharedInstance.PerformQuery(18), BleManager.sharedInstance.PerformQuery(19)));
+        Assert.Equal(new byte[] { 0x02, 0x62, 0x02, 0x6C }, replies[0]);
+        Assert.Equal(new byte[] { 0x02, 0xC6, 0x02, 0xD0 }, replies[1]);
     }
 
     [Fact]

@@ -100,6 +100,45 @@ public class FirmwareTests : AppTest
     }
 
     [Fact]
+    public async Task ACancelAfterTheBootloaderIsFlashedIsReportedAsAFailure()
+    {
+        await ConnectManifold();
+        var manifest = Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(AppFixture.FirmwareFolder, "manifest.json")));
+        var cancel = new CancellationTokenSource();
+        var statuses = new List<string>();
+        var progress = new Progress<MideVik.Firmware.FirmwareProgress>(p =>
+        {
+            lock (statuses)
+                statuses.Add(p.Status);
+            // The bootloader is flashed and the device reboots: the application write is next.
+            if (p.Status == "Rebooting")
+                cancel.Cancel();
+        });
+        try
+        {
+            await await Phone.OnMain(async () =>
+            {
+                var programmer = new MideVik.Firmware.OtaProgrammer();
+                try
+                {
+                    await programmer.UpdateFirmware(manifest, true, false, progress, cancel);
+                }
+                finally
+                {
+                    programmer.CleanUp();
+                }
+            });
+            await WaitUntil(() => { lock (statuses) return statuses[^1] is "Failed" or "Complete"; });
+            Assert.Equal("Failed", statuses[^1]);
+            Assert.True(App.Manifold.BootloaderVersion == (1, 1) && App.Manifold.AppVersion == (1, 2));
+        }
+        finally
+        {
+            RestoreDevices();
+        }
+    }
+
+    [Fact]
     public async Task AnUnreachableBucketOrAMissingImageIsReportedAndNothingIsFlashed()
     {
         await ConnectManifold();

@@ -17,6 +17,7 @@ namespace MideVik.Platforms.Droid.Services
         public LeBluetoothGattCallback leBluetoothGattCallback;
         public BluetoothGatt? bluetoothGatt;
         public BluetoothDevice? bluetoothDevice;
+        private string? bluetoothDeviceName;
         private LeScanCallback leScanCallback;
         public string? ReconnectAddress;
         public string? ReconnectName;
@@ -231,6 +232,7 @@ namespace MideVik.Platforms.Droid.Services
                     // leScanCallback is kept until the scan is stopped and is set to null
                     // afterwards.
                     getBluetoothAdapter()!.BluetoothLeScanner!.StopScan(leScanCallback);
+                    getBluetoothAdapter()!.CancelDiscovery();
 
                     leScanCallback = null;
                 }
@@ -275,8 +277,9 @@ namespace MideVik.Platforms.Droid.Services
         /// <returns></returns>
         public bool IsRemote()
         {
-            // This throws if no device has been chosen yet or if the device reports no name.
-            return bluetoothDevice!.Name!.Contains("WARemote");
+            // The name given to ConnectToDevice stands in while the device's name is not cached yet.
+            // This throws if no device has been chosen yet or if neither gives a name.
+            return (bluetoothDevice!.Name ?? bluetoothDeviceName)!.Contains("WARemote");
         }
 
         /// <summary>
@@ -307,6 +310,7 @@ namespace MideVik.Platforms.Droid.Services
                 this.StopScanning();
 
                 bluetoothDevice = getBluetoothAdapter().GetRemoteDevice(address);
+                bluetoothDeviceName = name;
                 if (bluetoothDevice == null)
                 {
                     // Device not found
@@ -467,19 +471,27 @@ namespace MideVik.Platforms.Droid.Services
             {
                 Logger.Debug("Finally");
 
-                // Any result other than connected, including early returns and exceptions,
-                // unregisters the bond receiver, closes the GATT, sets the state to disconnected
-                // and starts scanning again. On success the bond receiver stays registered.
+                // The bond receivers serve only this connect's bonding, so they are unregistered
+                // whatever the result.
+                try
+                {
+                    if (leBroadcastReceiver != null)
+                    {
+                        context.UnregisterReceiver(leBroadcastReceiver);
+                        context.UnregisterReceiver(lePairingRequest);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    MideVik.Utils.Util.LogException(ex);
+                }
+
+                // Any result other than connected, including early returns and exceptions, closes
+                // the GATT, sets the state to disconnected and starts scanning again.
                 if (commStatsModel.ConnectionState != ConnectionStateEnum.BLE_STATE_CONNECTED)
                 {
                     try
                     {
-                        if (leBroadcastReceiver != null)
-                        {
-                            context.UnregisterReceiver(leBroadcastReceiver);
-                            context.UnregisterReceiver(lePairingRequest);
-                        }
-
                         leBluetoothGattCallback = null;
                         if (bluetoothGatt != null)
                         {
@@ -505,13 +517,14 @@ namespace MideVik.Platforms.Droid.Services
         }
         public async Task<bool> Disconnect(bool clearReconnect, int reconnectDelay)
         {
-            // The old address is kept so that a delayed reconnect can bring it back even when
-            // clearReconnect is true.
+            // The old address is kept so that a delayed reconnect can bring it back, unless
+            // clearReconnect forgets it.
             var oldReconnectAddress = ReconnectAddress;
             if (clearReconnect)
             {
                 // forget device and clear reconnect
                 ReconnectAddress = null;
+                oldReconnectAddress = null;
             }
 
             Logger.Debug("disconnected " + DateTime.Now.ToString());
@@ -816,12 +829,14 @@ namespace MideVik.Platforms.Droid.Services
             {
                 var clientUuid = UUID.FromString("00002902-0000-1000-8000-00805f9b34fb");
 
-                // The CCCD, the standard 0x2902 descriptor, is written with the
-                // enable-notification value even when notify is false or the characteristic uses
-                // indicate. The code assumes the descriptor exists.
+                // The CCCD, the standard 0x2902 descriptor, is written with the disable value when
+                // notify is false, and with the indication value for a characteristic that only
+                // indicates. The code assumes the descriptor exists.
                 BluetoothGattDescriptor descriptor = gattChar.GetDescriptor(clientUuid)!;
-                byte[] value = new byte[BluetoothGattDescriptor.EnableNotificationValue.Count];
-                BluetoothGattDescriptor.EnableNotificationValue.CopyTo(value, 0);
+                var cccdValue = !notify ? BluetoothGattDescriptor.DisableNotificationValue
+                    : gattChar.Properties.HasFlag(GattProperty.Notify) ? BluetoothGattDescriptor.EnableNotificationValue : BluetoothGattDescriptor.EnableIndicationValue;
+                byte[] value = new byte[cccdValue.Count];
+                cccdValue.CopyTo(value, 0);
 
                 if (OperatingSystem.IsAndroidVersionAtLeast(33))
                 {

@@ -105,8 +105,8 @@ namespace MideVik.Platforms.Droid.Services
             // to listeners; other reads go to listeners as updates.
             if (characteristic.Uuid.Equals(bleService.mReadCharUuid))
             {
-                bleService.mReadChar = true;
                 bleService.mReadBytes = value;
+                bleService.mReadChar = true;
             }
             else
             {
@@ -133,8 +133,8 @@ namespace MideVik.Platforms.Droid.Services
                 Logger.Debug("OnCharacteristicRead: " + characteristic.Uuid.ToString().ToUpper() + " status: " + status.ToString());
                 if (characteristic.Uuid.Equals(bleService.mReadCharUuid))
                 {
-                    bleService.mReadChar = true;
                     bleService.mReadBytes = bytes;
+                    bleService.mReadChar = true;
                 }
                 else
                 {

@@ -70,7 +70,7 @@ namespace MideVik.Platforms.Droid.Services
                                 break;
                             case Bond.None:
                                 Logger.Event($"Bond.None");
-                                bleService.CommStatsModel().ConnectionState = ConnectionStateEnum.BLE_STATE_BONDED;
+                                bleService.CommStatsModel().ConnectionState = ConnectionStateEnum.BLE_STATE_CONNECTION_FAILED;
                                 break;
                         }
                     }

@@ -59,7 +59,7 @@ namespace MideVik.Platforms.Droid.Services
                         {
                             Logger.Event("OnReceive: " + ex);
                         }
-                        ClearAbortBroadcast();
+                        AbortBroadcast();
                     }
                     else
                     {
