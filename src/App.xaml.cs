@@ -72,8 +72,8 @@ namespace MideVik
                     try
                     {
                         // cancel this task is OnResume is called quickly
-                        await Task.Delay(30000, DisconnectCancellationTokenSource.Token);
-                        if (DisconnectCancellationTokenSource.Token.IsCancellationRequested)
+                        await Task.Delay(30000, cancellationToken);
+                        if (cancellationToken.IsCancellationRequested)
                             return;
 
                         Logger.Event("Disconnect on sleep after delay");
@@ -83,9 +83,13 @@ namespace MideVik
                         MessagingCenter.Send<BleManager>(BleManager.sharedInstance, "MC_DEVICE_DISCONNECTED");
                         await BleManager.sharedInstance.ConnectedDevice.Disconnect();
                     }
-                    catch (Exception e)
+                    catch (OperationCanceledException)
                     {
                         Logger.Event("Disconnect canceled");
+                    }
+                    catch (Exception e)
+                    {
+                        Logger.Error("Disconnect on sleep", e);
                     }
                 });
             }

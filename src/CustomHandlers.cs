@@ -113,8 +113,8 @@ public class CustomHandlers
             if (handler.PlatformView is null)
                 return;
             // Turning off suggestions removes the underline that the keyboard adds to composing
-            // text.
-            handler.PlatformView.SetRawInputType(Android.Text.InputTypes.TextFlagNoSuggestions);
+            // text; the flag is added to the input type that the entry's keyboard set.
+            handler.PlatformView.SetRawInputType(handler.PlatformView.InputType | Android.Text.InputTypes.TextFlagNoSuggestions);
             handler.PlatformView.SetCursorVisible(true);
             if (Build.VERSION.SdkInt < BuildVersionCodes.JellyBean)
             {

@@ -15,9 +15,7 @@ namespace MideVik.Models
             set
             {
                 connectionState = value;
-                // Raises the notification with the lower-case field name, so a binding on
-                // ConnectionState is not told of the change.
-                OnPropertyChanged(nameof(connectionState));
+                OnPropertyChanged(nameof(ConnectionState));
             }
         }
 
@@ -90,10 +88,6 @@ namespace MideVik.Models
             return conState;
         }
 
-        /// <summary>
-        /// The counters below raise notifications with their field names, not their property names,
-        /// so bindings on the properties only refresh when another property change is raised.
-        /// </summary>
         private int connect;
         public int Connect
         {
@@ -101,7 +95,7 @@ namespace MideVik.Models
             set
             {
                 connect = value;
-                OnPropertyChanged("connect");
+                OnPropertyChanged(nameof(Connect));
             }
         }
 
@@ -112,7 +106,7 @@ namespace MideVik.Models
             set
             {
                 connectFailed = value;
-                OnPropertyChanged("connectFailed");
+                OnPropertyChanged(nameof(ConnectFailed));
             }
         }
 
@@ -123,7 +117,7 @@ namespace MideVik.Models
             set
             {
                 disconnect = value;
-                OnPropertyChanged("disconnect");
+                OnPropertyChanged(nameof(Disconnect));
             }
         }
 
@@ -134,7 +128,7 @@ namespace MideVik.Models
             set
             {
                 write = value;
-                OnPropertyChanged("write");
+                OnPropertyChanged(nameof(Write));
             }
         }
 
@@ -145,7 +139,7 @@ namespace MideVik.Models
             set
             {
                 read = value;
-                OnPropertyChanged("read");
+                OnPropertyChanged(nameof(Read));
             }
         }
 
@@ -156,7 +150,7 @@ namespace MideVik.Models
             set
             {
                 update = value;
-                OnPropertyChanged("update");
+                OnPropertyChanged(nameof(Update));
             }
         }
 
@@ -167,7 +161,7 @@ namespace MideVik.Models
             set
             {
                 rx = value;
-                OnPropertyChanged("rx");
+                OnPropertyChanged(nameof(Rx));
             }
         }
 
@@ -178,7 +172,7 @@ namespace MideVik.Models
             set
             {
                 retry = value;
-                OnPropertyChanged("retry");
+                OnPropertyChanged(nameof(Retry));
             }
         }
 
@@ -189,7 +183,7 @@ namespace MideVik.Models
             set
             {
                 error = value;
-                OnPropertyChanged("error");
+                OnPropertyChanged(nameof(Error));
             }
         }
 
@@ -203,7 +197,7 @@ namespace MideVik.Models
             set
             {
                 rssi = value;
-                OnPropertyChanged("rssi");
+                OnPropertyChanged(nameof(RSSI));
             }
         }
     }

@@ -148,7 +148,7 @@ namespace MideVik.PageModels {
             get {
                 return new Command(() => {
                     // Cancelling makes MenuSelected return right after the connect attempt,
-                    // skipping its error alerts and leaving IsConnecting as it is.
+                    // skipping its error alerts.
                     if (ConnectCancellationTokenSource != null && !ConnectCancellationTokenSource.IsCancellationRequested) {
                         ConnectCancellationTokenSource.Cancel();
                     }
@@ -200,6 +200,7 @@ namespace MideVik.PageModels {
 
             // A null token source is treated as not cancelled.
             if (ConnectCancellationTokenSource?.IsCancellationRequested ?? false) {
+                IsConnecting = false;
                 return;
             }
 

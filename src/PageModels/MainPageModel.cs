@@ -123,13 +123,17 @@ public partial class MainPageModel : BasePageModel
         await Shell.Current.GoToAsync(nameof(WebViewPage));
     }
 
+    [RelayCommand(AllowConcurrentExecutions = false)]
+    Task PresetOne() => ApplyPreset(MyDevice.PresetOne);
+
+    [RelayCommand(AllowConcurrentExecutions = false)]
+    Task PresetTwo() => ApplyPreset(MyDevice.PresetTwo);
+
     /// <summary>
     /// The first tap previews the preset, a second one applies it as the set point.
     /// </summary>
-    [RelayCommand(AllowConcurrentExecutions = false)]
-    async Task PresetOne()
+    async Task ApplyPreset(MideVikPresetController preset)
     {
-        var preset = MyDevice.PresetOne;
         if (!preset.IsPreviewing)
         {
             preset.IsPreviewing = true;
@@ -149,22 +153,35 @@ public partial class MainPageModel : BasePageModel
         UpdatePresetColors();
     }
 
+    [RelayCommand(AllowConcurrentExecutions = false)]
+    Task PresetOneLongPress() => StorePreset(MyDevice.PresetOne);
+
+    [RelayCommand(AllowConcurrentExecutions = false)]
+    Task PresetTwoLongPress() => StorePreset(MyDevice.PresetTwo);
+
     /// <summary>
     /// Stores the current set point into the preset.
     /// </summary>
-    [RelayCommand(AllowConcurrentExecutions = false)]
-    async Task PresetOneLongPress()
+    async Task StorePreset(MideVikPresetController preset)
     {
         var pressure = new PressureModel(MyDevice) { LeftValue = MyDevice.SetPoint.LeftValue, RightValue = MyDevice.SetPoint.RightValue };
-        if (!await MyDevice.PresetOne.SetFromPressureModel(pressure))
+        if (!await preset.SetFromPressureModel(pressure))
             await DisplayAlert("", "Error saving preset.", "OK");
     }
 
     [RelayCommand]
-    void EditPresetOne()
+    void EditPresetOne() => EditPreset(MyDevice.PresetOne, AppPreferences.PresetOneName);
+
+    [RelayCommand]
+    void EditPresetTwo() => EditPreset(MyDevice.PresetTwo, AppPreferences.PresetTwoName);
+
+    /// <summary>
+    /// Opens the edit panel on the preset's stored name and values.
+    /// </summary>
+    void EditPreset(MideVikPresetController preset, string name)
     {
-        editingPreset = MyDevice.PresetOne;
-        EditPresetName = AppPreferences.PresetOneName;
+        editingPreset = preset;
+        EditPresetName = name;
         EditPresetLeftValue = editingPreset.Pressure.LeftValue == 0 ? "" : Util.PressurePsiToDisplayValue(editingPreset.Pressure.LeftValue, AppPreferences.PressureUnits);
         EditPresetRightValue = editingPreset.Pressure.RightValue == 0 ? "" : Util.PressurePsiToDisplayValue(editingPreset.Pressure.RightValue, AppPreferences.PressureUnits);
         EditPresetUnits = AppPreferences.PressureUnitsDisplayValue;

@@ -11,6 +11,7 @@ namespace MideVik.Pages
         public BasePage(T viewModel, string pageTitle)
         {
             this.Loaded += MainPage_Loaded;
+            this.Unloaded += BasePage_Unloaded;
             BindingContext = ViewModel = viewModel;
             Title = pageTitle;
  

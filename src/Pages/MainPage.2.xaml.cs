@@ -140,7 +140,17 @@ namespace MideVik.Pages
             presetOneTouch.SetBinding(TouchBehavior.LongPressCommandProperty, nameof(MainPageModel.PresetOneLongPressCommand));
             presetOneTile.Behaviors.Add(presetOneTouch);
 
-            var presetTwoTile = CreatePresetTile("MyDevice.PresetTwo", nameof(MainPageModel.PresetTwoBackgroundColor), out _);
+            var presetTwoTile = CreatePresetTile("MyDevice.PresetTwo", nameof(MainPageModel.PresetTwoBackgroundColor), out var presetTwoNameLabel);
+
+            var editPresetTwoGesture = new TapGestureRecognizer();
+            editPresetTwoGesture.SetBinding(TapGestureRecognizer.CommandProperty, nameof(MainPageModel.EditPresetTwoCommand));
+            presetTwoNameLabel.GestureRecognizers.Add(editPresetTwoGesture);
+
+            var presetTwoTouch = new TouchBehavior();
+            presetTwoTouch.SetBinding(BindableObject.BindingContextProperty, new Binding(nameof(BindingContext), source: presetTwoTile));
+            presetTwoTouch.SetBinding(TouchBehavior.CommandProperty, nameof(MainPageModel.PresetTwoCommand));
+            presetTwoTouch.SetBinding(TouchBehavior.LongPressCommandProperty, nameof(MainPageModel.PresetTwoLongPressCommand));
+            presetTwoTile.Behaviors.Add(presetTwoTouch);
 
             presetGrid.Add(presetOneTile, 0, 0);
             presetGrid.Add(presetTwoTile, 1, 0);

@@ -73,8 +73,8 @@ public partial class SettingsPage : BasePage<SettingsPageModel>
                 Margin = new Thickness(10, 0, 10, 7),
                 Padding = 10
             };
-            itemGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
-            itemGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            itemGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
+            itemGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             var itemLabel = new Label
             {

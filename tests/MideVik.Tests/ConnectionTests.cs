@@ -1,5 +1,7 @@
 using MideVik.Helpers;
 using MideVik.Interfaces;
+using MideVik.Models;
+using MideVik.PageModels;
 using MideVik.Services;
 using Stubs.Devices;
 using Xunit;
@@ -18,7 +20,14 @@ public class ConnectionTests : AppTest
         App.Manifold.SetPointPsi = (82, 84);
         App.Manifold.SetPresetPsi(1, 61, 63);
         await Disconnect();
+        var state = await Phone.OnMain(() =>
+        {
+            var label = new Label { BindingContext = Ble.CommStatsModel() };
+            label.SetBinding(Label.TextProperty, nameof(CommStatsModel.ConnectionState));
+            return label;
+        });
         await ConnectManifold();
+        await WaitUntil(() => state.Text == nameof(ConnectionStateEnum.BLE_STATE_CONNECTED));
         await WaitFor("82\npsi\n84\npsi");
         await WaitFor("61 psi | | | 63 psi");
         Assert.DoesNotContain(App.Remote.Name, await OpenDeviceList());
@@ -38,6 +47,7 @@ public class ConnectionTests : AppTest
         await WaitFor("(Cancel)");
         await Do("tap Cancel");
         await WaitUntil(() => !App.Manifold.IsConnected && !Ble.CommStatsModel().IsConnected());
+        await WaitUntil(() => !((DeviceListPageModel)Shell.Current.CurrentPage.BindingContext).IsConnecting);
         Assert.Null(Phone.TopDialog);
         Assert.DoesNotContain("Connected to", await Screen());
     }

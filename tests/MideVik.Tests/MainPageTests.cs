@@ -76,6 +76,37 @@ public class MainPageTests : AppTest
     }
 
     [Fact]
+    public async Task TheSecondPresetIsAppliedStoredAndEditedFromItsOwnTile()
+    {
+        App.Manifold.SetPresetPsi(2, 70, 72);
+        AppPreferences.PresetTwoName = "Two";
+        try
+        {
+            await ConnectWith((80, 80), (60, 60));
+            await Do("tap preset_inactive | Two | 70 psi");
+            await Do("tap preset_inactive | Tap again to apply");
+            await WaitFor("preset_active | Two");
+            Assert.Equal((70d, 72d), App.Manifold.SetPointPsi);
+
+            App.Manifold.SetPointPsi = (90, 95);
+            await WaitFor("90\npsi\n95\npsi");
+            await Do("hold preset_active | Two");
+            await WaitFor("Two | 90 psi | | | 95 psi");
+            Assert.Equal((90d, 95d), App.Manifold.GetPresetPsi(2));
+
+            await Do("tap Two");
+            await Do("type Left = 50");
+            await Do("tap Save");
+            await WaitFor("Two | 50 psi | | | 95 psi");
+            Assert.Equal((50d, 95d), App.Manifold.GetPresetPsi(2));
+        }
+        finally
+        {
+            AppPreferences.PresetTwoName = "";
+        }
+    }
+
+    [Fact]
     public async Task EditingAPresetWritesItsValuesAndKeepsItsName()
     {
         await ConnectWith((80, 80), (60, 60));
