@@ -83,7 +83,7 @@ public class ConnectionTests : AppTest
         await ConnectManifold();
         App.Manifold.SetPresetPsi(1, 61, 62);
         App.Manifold.SetPresetPsi(2, 71, 72);
-        var replies = await await Phone.OnMain(() => Task.WhenAll(BleManager.sharedInstance.PerformQuery(18), BleManager.sharedInstance.PerformQuery(19)));
+        var replies = await await Phone.OnMain(() => Task.WhenAll(BleManager.sharedInstance.PerformQuery(MideVik.Controllers.MideVikPresetController.PresetOneIndex), BleManager.sharedInstance.PerformQuery(MideVik.Controllers.MideVikPresetController.PresetTwoIndex)));
         Assert.Equal(new byte[] { 0x02, 0x62, 0x02, 0x6C }, replies[0]);
         Assert.Equal(new byte[] { 0x02, 0xC6, 0x02, 0xD0 }, replies[1]);
     }
