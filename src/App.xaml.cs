@@ -80,7 +80,7 @@ namespace MideVik
                         restartScanning = true;
                         popToRoot = true;
                         // Listeners are told about the disconnect before the link actually drops.
-                        MessagingCenter.Send<BleManager>(BleManager.sharedInstance, "MC_DEVICE_DISCONNECTED");
+                        MessagingCenter.Send<BleManager>(BleManager.sharedInstance, BleManager.MC_DEVICE_DISCONNECTED);
                         await BleManager.sharedInstance.ConnectedDevice.Disconnect();
                     }
                     catch (OperationCanceledException)

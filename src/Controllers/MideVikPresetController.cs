@@ -264,7 +264,7 @@ namespace MideVik.Controllers
                 }
                 else
                 {
-                    var success = await appBleService.WriteCharacteristic("00000000-0000-1000-8000-00805F9B34FB", ValueUuid, presetBytes);
+                    var success = await appBleService.WriteCharacteristic(BleManager.ManifoldDataServiceUuid, ValueUuid, presetBytes);
                     if (success)
                     {
                         // The local model is updated only after the device accepted the write.

@@ -67,7 +67,7 @@ namespace MideVik.Firmware
 
             // Responses arrive as characteristic notifications. Only those matching readCharUuid
             // are copied into readValue and set readChar, which the polling loops below wait on.
-            MessagingCenter.Subscribe<BleManager, UpdatedChar>(this, "MC_UPDATED_CHARACTERISTIC", (bleService, UpdatedChar) =>
+            MessagingCenter.Subscribe<BleManager, UpdatedChar>(this, BleManager.MC_UPDATED_CHARACTERISTIC, (bleService, UpdatedChar) =>
             {
                 if (readCharUuid.Equals(UpdatedChar.CharUuid.ToUpper()))
                 {
@@ -87,7 +87,7 @@ namespace MideVik.Firmware
                 }
             });
 
-            MessagingCenter.Subscribe<BleManager, BleDeviceModel>(this, "MC_DEVICE_CONNECTED", (bleService, vegaDevice) =>
+            MessagingCenter.Subscribe<BleManager, BleDeviceModel>(this, BleManager.MC_DEVICE_CONNECTED, (bleService, vegaDevice) =>
             {
                 Logger.Debug("MC_DEVICE_CONNECTED");
                 DeviceReconnected = true;
@@ -100,8 +100,8 @@ namespace MideVik.Firmware
         /// </summary>
         public void CleanUp()
         {
-            MessagingCenter.Unsubscribe<BleManager, UpdatedChar>(this, "MC_UPDATED_CHARACTERISTIC");
-            MessagingCenter.Unsubscribe<BleManager, BleDeviceModel>(this, "MC_DEVICE_CONNECTED");
+            MessagingCenter.Unsubscribe<BleManager, UpdatedChar>(this, BleManager.MC_UPDATED_CHARACTERISTIC);
+            MessagingCenter.Unsubscribe<BleManager, BleDeviceModel>(this, BleManager.MC_DEVICE_CONNECTED);
         }
  
         /// <summary>
@@ -268,8 +268,8 @@ namespace MideVik.Firmware
                 // ProgramRow, so the ProgramRow length field reads 256.
                 if (hexRecord.Data.Count > MaxRowLength - ProgramRowDataOverhead)
                 {
-                    await SendData(hexRecord.Data.Take(3).ToList());
-                    await ProgramData(hexRecord, hexRecord.Data.Skip(3).ToList());
+                    await SendData(hexRecord.Data.Take(ProgramRowDataOverhead).ToList());
+                    await ProgramData(hexRecord, hexRecord.Data.Skip(ProgramRowDataOverhead).ToList());
                 }
                 else
                 {
@@ -338,7 +338,7 @@ namespace MideVik.Firmware
             byte[] cmd = new byte[] { 0x01 };
             // Writing 0x01 to this characteristic asks the running application to reboot into the
             // bootloader; the reconnect event below confirms it.
-            await _bleService.WriteCharacteristic("A3F4E619-1E81-4806-A0B6-FB73713A49E9", "CB16F1A5-0E7A-45AE-9B0A-36B1CCF059A9", cmd);
+            await _bleService.WriteCharacteristic(BleManager.ManifoldControlServiceUuid, BleManager.BootloaderResetUuid, cmd);
 
             await _bleService.Disconnect(false, 5000);
 
@@ -360,7 +360,7 @@ namespace MideVik.Firmware
             Logger.Debug("EnterBootloader");
 
             readValue = null;
-            readCharUuid = "00060001-F8CE-11E4-ABF4-0002A5D5C51B";
+            readCharUuid = BleManager.BootloaderCommandUuid;
             readChar = false;
 
             // The command has an empty payload: 4 header bytes, 2 CRC bytes and the end byte, 7
@@ -368,7 +368,7 @@ namespace MideVik.Firmware
             List<byte> enterBootloaderCommand = NewCommandPacket(CommandCodeEnum.EnterBootloader, 0);
             FinishPacket(enterBootloaderCommand);
 
-            if (!await _bleService.WriteCharacteristic("00060000-F8CE-11E4-ABF4-0002A5D5C51B", "00060001-F8CE-11E4-ABF4-0002A5D5C51B", enterBootloaderCommand.ToArray()))
+            if (!await _bleService.WriteCharacteristic(BleManager.BootloaderServiceUuid, BleManager.BootloaderCommandUuid, enterBootloaderCommand.ToArray()))
             {
                 throw new Exception("Error entering to bootloader");
             }
@@ -390,7 +390,7 @@ namespace MideVik.Firmware
             Logger.Debug("ExitBootloader");
 
             readValue = null;
-            readCharUuid = "00060001-F8CE-11E4-ABF4-0002A5D5C51B";
+            readCharUuid = BleManager.BootloaderCommandUuid;
             readChar = false;
 
             // 1 + 1 + 2 + crc(2) + eot(1)
@@ -398,7 +398,7 @@ namespace MideVik.Firmware
             FinishPacket(exitBootloaderCommand);
 
             // No reply is awaited, because the device resets on exit.
-            if (!await _bleService.WriteCharacteristic("00060000-F8CE-11E4-ABF4-0002A5D5C51B", "00060001-F8CE-11E4-ABF4-0002A5D5C51B", exitBootloaderCommand.ToArray()))
+            if (!await _bleService.WriteCharacteristic(BleManager.BootloaderServiceUuid, BleManager.BootloaderCommandUuid, exitBootloaderCommand.ToArray()))
             {
                 throw new Exception("Error exiting bootloader");
             }
@@ -407,14 +407,14 @@ namespace MideVik.Firmware
         private async Task VerifyImage()
         {
             readValue = null;
-            readCharUuid = "00060001-F8CE-11E4-ABF4-0002A5D5C51B";
+            readCharUuid = BleManager.BootloaderCommandUuid;
             readChar = false;
 
             // 1 + 1 + 2 + crc(2) + eot(1)
             List<byte> verifyImageCommand = NewCommandPacket(CommandCodeEnum.VerifyRow, 0);
             FinishPacket(verifyImageCommand);
 
-            if (!await _bleService.WriteCharacteristic("00060000-F8CE-11E4-ABF4-0002A5D5C51B", "00060001-F8CE-11E4-ABF4-0002A5D5C51B", verifyImageCommand.ToArray()))
+            if (!await _bleService.WriteCharacteristic(BleManager.BootloaderServiceUuid, BleManager.BootloaderCommandUuid, verifyImageCommand.ToArray()))
             {
                 throw new Exception("Error verifying image");
             }
@@ -486,7 +486,7 @@ namespace MideVik.Firmware
             // State is reset before writing so a late reply to an earlier command can't satisfy
             // this wait.
             readValue = null;
-            readCharUuid = "00060001-F8CE-11E4-ABF4-0002A5D5C51B";
+            readCharUuid = BleManager.BootloaderCommandUuid;
             readChar = false;
 
             if (bytes.Count() >= 512)
@@ -495,7 +495,7 @@ namespace MideVik.Firmware
             }
             
             // Send data to programming service
-            if (!await _bleService.WriteCharacteristic("00060000-F8CE-11E4-ABF4-0002A5D5C51B", "00060001-F8CE-11E4-ABF4-0002A5D5C51B", bytes.ToArray()))
+            if (!await _bleService.WriteCharacteristic(BleManager.BootloaderServiceUuid, BleManager.BootloaderCommandUuid, bytes.ToArray()))
             {
                 throw new Exception("Error sending command");
             }

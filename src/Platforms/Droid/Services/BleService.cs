@@ -7,6 +7,7 @@ using Java.Util;
 using Microsoft.Maui.ApplicationModel;
 using MideVik.Interfaces;
 using MideVik.Models;
+using MideVik.Services;
 using MideVik.Utils;
 
 namespace MideVik.Platforms.Droid.Services
@@ -256,14 +257,14 @@ namespace MideVik.Platforms.Droid.Services
             // a remote reads as bootloader and a thermostat does not.
             if (IsRemote())
             {
-                if (bluetoothGatt?.GetService(UUID.FromString("A3F4E619-1E81-4806-A0B6-FB73713A49E9")) == null)
+                if (bluetoothGatt?.GetService(UUID.FromString(BleManager.ManifoldControlServiceUuid)) == null)
                 {
                     return true;
                 }
             }
             if (!IsRemote())
             {
-                if (bluetoothGatt?.GetService(UUID.FromString("00060000-F8CE-11E4-ABF4-0002A5D5C51B")) != null)
+                if (bluetoothGatt?.GetService(UUID.FromString(BleManager.BootloaderServiceUuid)) != null)
                 {
                     return true;
                 }
@@ -434,10 +435,10 @@ namespace MideVik.Platforms.Droid.Services
                 }
 
                 // validate the device can communicate
-                var gattChar = getCharacteristic("00000000-0000-1000-8000-00805F9B34FB", "8C6BDECE-42C0-44CB-8903-D5E865373B43");
+                var gattChar = getCharacteristic(BleManager.ManifoldDataServiceUuid, BleManager.FirmwareVersionUuid);
                 if (gattChar == null)
                 {
-                    gattChar = getCharacteristic("00060000-F8CE-11E4-ABF4-0002A5D5C51B", "00060001-F8CE-11E4-ABF4-0002A5D5C51B");
+                    gattChar = getCharacteristic(BleManager.BootloaderServiceUuid, BleManager.BootloaderCommandUuid);
                 }
                 if (gattChar == null)
                 {
@@ -608,7 +609,7 @@ namespace MideVik.Platforms.Droid.Services
             GattWriteType writeType = gattChar.Properties.HasFlag(GattProperty.WriteNoResponse) ? GattWriteType.NoResponse : GattWriteType.Default;
             // The bootloader service and the remote service always use acknowledged writes, even
             // when the characteristic supports write without response.
-            if (serviceUuidString.Equals("00060000-F8CE-11E4-ABF4-0002A5D5C51B") || serviceUuidString.Equals("A3F4E619-1E81-4806-A0B6-FB73713A49E9"))
+            if (serviceUuidString.Equals(BleManager.BootloaderServiceUuid) || serviceUuidString.Equals(BleManager.ManifoldControlServiceUuid))
             {
                 writeType = GattWriteType.Default;
             }
@@ -760,7 +761,7 @@ namespace MideVik.Platforms.Droid.Services
                         continue;
                     }
                     // outside bootloader mode, skip this characteristic
-                    if (!IsBootloader() && characteristic.Uuid.ToString().ToUpper().Equals("00060001-F8CE-11E4-ABF4-0002A5D5C51B"))
+                    if (!IsBootloader() && characteristic.Uuid.ToString().ToUpper().Equals(BleManager.BootloaderCommandUuid))
                     {
                         continue;
                     }
