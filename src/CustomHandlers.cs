@@ -90,9 +90,9 @@ public class CustomHandlers
                         // GetHitRect.
                         var outRect = new Android.Graphics.Rect();
                         imgView.GetHitRect(outRect);
-                        float popuX = args.Event.GetX() + imgView.Left;
-                        float popuY = args.Event.GetY() + imgView.Top;
-                        bool isInRect = outRect.Contains((int)popuX, (int)popuY);
+                        float parentX = args.Event.GetX() + imgView.Left;
+                        float parentY = args.Event.GetY() + imgView.Top;
+                        bool isInRect = outRect.Contains((int)parentX, (int)parentY);
                         if (!isInRect)
                         {
                             customButton.OnReleased();

@@ -67,27 +67,27 @@ namespace MideVik.Firmware
 
             // Responses arrive as characteristic notifications. Only those matching readCharUuid
             // are copied into readValue and set readChar, which the polling loops below wait on.
-            MessagingCenter.Subscribe<BleManager, UpdatedChar>(this, BleManager.MC_UPDATED_CHARACTERISTIC, (bleService, UpdatedChar) =>
+            MessagingCenter.Subscribe<BleManager, UpdatedChar>(this, BleManager.MC_UPDATED_CHARACTERISTIC, (sender, updatedChar) =>
             {
-                if (readCharUuid.Equals(UpdatedChar.CharUuid.ToUpper()))
+                if (readCharUuid.Equals(updatedChar.CharUuid.ToUpper()))
                 {
                     if (readValue == null)
                     {
                         // The buffer is sized by the first reply after a reset. A later, longer
                         // reply on the same buffer would make CopyTo throw, so every sender sets
                         // readValue to null first.
-                        readValue = new byte[UpdatedChar.Bytes.Length];
+                        readValue = new byte[updatedChar.Bytes.Length];
                     }
-                    UpdatedChar.Bytes.CopyTo(readValue, 0);
+                    updatedChar.Bytes.CopyTo(readValue, 0);
                     readChar = true;
                 }
                 else
                 {
-                    Logger.Debug("Unexpected char: " + UpdatedChar.CharUuid.ToUpper());
+                    Logger.Debug("Unexpected char: " + updatedChar.CharUuid.ToUpper());
                 }
             });
 
-            MessagingCenter.Subscribe<BleManager, BleDeviceModel>(this, BleManager.MC_DEVICE_CONNECTED, (bleService, vegaDevice) =>
+            MessagingCenter.Subscribe<BleManager, BleDeviceModel>(this, BleManager.MC_DEVICE_CONNECTED, (sender, device) =>
             {
                 Logger.Debug("MC_DEVICE_CONNECTED");
                 DeviceReconnected = true;

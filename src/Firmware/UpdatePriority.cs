@@ -58,19 +58,19 @@ namespace MideVik.Firmware
         /// Returns the higher of the two priorities, ranked critical &gt; important &gt; normal;
         /// anything else gives Unknown. Throws on a null argument.
         /// </summary>
-        public static UpdatePriority CheckPriority(string mcpPriority, string bcpPriority)
+        public static UpdatePriority CheckPriority(string applicationPriority, string bootloaderPriority)
         {
-            if (mcpPriority.Equals(Critical.Value) || bcpPriority.Equals(Critical.Value))
+            if (applicationPriority.Equals(Critical.Value) || bootloaderPriority.Equals(Critical.Value))
             {
                 return Critical;
             }
 
-            if (mcpPriority.Equals(Important.Value) || bcpPriority.Equals(Important.Value))
+            if (applicationPriority.Equals(Important.Value) || bootloaderPriority.Equals(Important.Value))
             {
                 return Important;
             }
 
-            if (mcpPriority.Equals(Normal.Value) || bcpPriority.Equals(Normal.Value))
+            if (applicationPriority.Equals(Normal.Value) || bootloaderPriority.Equals(Normal.Value))
             {
                 return Normal;
             }

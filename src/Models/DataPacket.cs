@@ -21,7 +21,7 @@ public class DataPacket
         }
         packet.Add(STX);
         packet.Add(STX);
-        var dataWithoutCrc = 0;
+        var dataSum = 0;
         var dataPositionIndex = 2;
         for (var i = 0; i < data.Length; i++)
         {
@@ -35,18 +35,18 @@ public class DataPacket
             packet.Add(data[i]);
             // Sums the unescaped data byte; the index skips the inserted DLE so the escape itself
             // is never counted.
-            dataWithoutCrc += packet[dataPositionIndex];
+            dataSum += packet[dataPositionIndex];
             dataPositionIndex++;
         }
         // Two's complement of the low byte of the sum, so data plus checksum adds to zero modulo
         // 256. Example: data 0x10, 0x20 sums to 0x30, giving a checksum of 0xD0.
-        var crc = (byte)(~dataWithoutCrc + 0x01);
-        if (crc == ETX || crc == DLE || crc == STX)
+        var checksum = (byte)(~dataSum + 0x01);
+        if (checksum == ETX || checksum == DLE || checksum == STX)
         {
             packet.Add(DLE);
             dataPositionIndex++;
         }
-        packet.Add(crc);
+        packet.Add(checksum);
         dataPositionIndex++;
         packet.Add(ETX);
     }

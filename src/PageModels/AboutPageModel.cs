@@ -9,8 +9,8 @@ public partial class AboutPageModel : BasePageModel
 {
     string copyright;
     string appVersion;
-    string softwareVersion;
     string firmwareVersion;
+    string bootloaderVersion;
 
     enum MenuItemIds
     {
@@ -30,8 +30,8 @@ public partial class AboutPageModel : BasePageModel
         Copyright = $"Copyright {DateTime.Now.Year}";
         AppVersion = Utils.AppVersion.DisplayValue();
 
-        SoftwareVersion = "Firmware revision: " + MyDevice.FirmwareVersion;
-        FirmwareVersion = "Bootloader revision: " + MyDevice.BootloaderVersion;
+        FirmwareVersion = "Firmware revision: " + MyDevice.FirmwareVersion;
+        BootloaderVersion = "Bootloader revision: " + MyDevice.BootloaderVersion;
 
         if (MyDevice.IsConnected())
         {
@@ -40,8 +40,8 @@ public partial class AboutPageModel : BasePageModel
 
             // Reassigned after the update so the labels pick up any versions the device just
             // reported.
-            SoftwareVersion = "Firmware revision: " + MyDevice.FirmwareVersion;
-            FirmwareVersion = "Bootloader revision: " + MyDevice.BootloaderVersion;
+            FirmwareVersion = "Firmware revision: " + MyDevice.FirmwareVersion;
+            BootloaderVersion = "Bootloader revision: " + MyDevice.BootloaderVersion;
 
             // Cleared only on the connected path, after the device update has finished.
             IsBusy = false;
@@ -53,8 +53,8 @@ public partial class AboutPageModel : BasePageModel
     public string Copyright{ get => copyright; set => SetProperty(ref copyright, value); }
 
     public string AppVersion { get => appVersion;  set => SetProperty(ref appVersion,value); }
-    public string SoftwareVersion { get => softwareVersion; set => SetProperty(ref softwareVersion, value); }
     public string FirmwareVersion { get => firmwareVersion; set => SetProperty(ref firmwareVersion, value); }
+    public string BootloaderVersion { get => bootloaderVersion; set => SetProperty(ref bootloaderVersion, value); }
 
 
     [RelayCommand(AllowConcurrentExecutions = false)]

@@ -45,7 +45,7 @@ namespace MideVik.PageModels {
 
             // Each appearance subscribes again; OnDisappearing must unsubscribe or the handler
             // would run twice per advertisement.
-            Microsoft.Maui.Controls.MessagingCenter.Subscribe<BleManager, BleDeviceModel>(this, BleManager.MC_DEVICE_FOUND, (bleService, bleDevice) => {
+            Microsoft.Maui.Controls.MessagingCenter.Subscribe<BleManager, BleDeviceModel>(this, BleManager.MC_DEVICE_FOUND, (sender, bleDevice) => {
                 try {
                     // Only devices currently advertising and of the same kind (local or remote) as
                     // this page are listed.
@@ -99,7 +99,7 @@ namespace MideVik.PageModels {
                 }
             });
 
-            Microsoft.Maui.Controls.MessagingCenter.Subscribe<BleManager, BleDeviceModel>(this, BleManager.MC_DEVICE_CONNECTED, (bleService, bleDevice) => {
+            Microsoft.Maui.Controls.MessagingCenter.Subscribe<BleManager, BleDeviceModel>(this, BleManager.MC_DEVICE_CONNECTED, (sender, bleDevice) => {
                 ReloadDeviceList();
             });
         }

@@ -10,7 +10,7 @@ namespace MideVik.Pages
 
         public BasePage(T viewModel, string pageTitle)
         {
-            this.Loaded += MainPage_Loaded;
+            this.Loaded += BasePage_Loaded;
             this.Unloaded += BasePage_Unloaded;
             BindingContext = ViewModel = viewModel;
             Title = pageTitle;
@@ -49,10 +49,10 @@ namespace MideVik.Pages
             return IsBackDisabled;
         }
 
-        private void MainPage_Loaded(object sender, EventArgs e)
+        private void BasePage_Loaded(object sender, EventArgs e)
         {
             // The handler removes itself, so it runs once per page instance.
-            Loaded -= MainPage_Loaded; // Unsubscribe
+            Loaded -= BasePage_Loaded; // Unsubscribe
         }
 
         protected override void OnNavigatedFrom(NavigatedFromEventArgs args)

@@ -247,14 +247,14 @@ namespace MideVik.Platforms.Droid.Services
         }
 
         /// <summary>
-        /// Determines if thermostat is in bootloader FW update mode
+        /// Determines if the manifold is in bootloader FW update mode
         /// </summary>
         /// <returns></returns>
         public bool IsBootloader()
         {
-            // A remote is in bootloader mode when its normal service is missing. A thermostat is
+            // A remote is in bootloader mode when its normal service is missing. A manifold is
             // in bootloader mode when the bootloader service is present. With no GATT connection,
-            // a remote reads as bootloader and a thermostat does not.
+            // a remote reads as bootloader and a manifold does not.
             if (IsRemote())
             {
                 if (bluetoothGatt?.GetService(UUID.FromString(BleManager.ManifoldControlServiceUuid)) == null)
@@ -273,7 +273,7 @@ namespace MideVik.Platforms.Droid.Services
         }
 
         /// <summary>
-        /// Determines if device is a remote (vs a thermostat)
+        /// Determines if device is a remote (vs a manifold)
         /// </summary>
         /// <returns></returns>
         public bool IsRemote()
@@ -284,7 +284,7 @@ namespace MideVik.Platforms.Droid.Services
         }
 
         /// <summary>
-        /// Determines if thermostat is already bonded to android
+        /// Determines if the manifold is already bonded to android
         /// </summary>
         /// <returns></returns>
         public bool DeviceIsBonded(string address)
@@ -326,7 +326,7 @@ namespace MideVik.Platforms.Droid.Services
                     remote = true;
                 }
 
-                // Only thermostats are bonded before connecting; remotes connect without pairing.
+                // Only manifolds are bonded before connecting; remotes connect without pairing.
                 if (!remote && bluetoothDevice.BondState != Bond.Bonded)
                 {
                     // Step 1: register for bonding events before starting the bonding process
