@@ -124,7 +124,6 @@ namespace MideVik
             {
                 restartScanning = false;
                 Logger.Event("Start scanning on resume");
-                var addr = AppPreferences.ReconnectAddress;
                 BleManager.sharedInstance.SetReconnectInfo(AppPreferences.ReconnectAddress, AppPreferences.ReconnectName);
                 Task.Run(async () => 
                 {

@@ -74,8 +74,8 @@ namespace MideVik.Firmware
                     record.ArrayID = ByteAtIndex(line, 1);
                     
                     // Convert 2 bytes (Big Endian) to 16-bit short in platform agnostic way
-                    byte rowNumMsb = (byte) ByteAtIndex(line, 3);
-                    byte rowNumLsb = (byte) ByteAtIndex(line, 5);
+                    byte rowNumMsb = ByteAtIndex(line, 3);
+                    byte rowNumLsb = ByteAtIndex(line, 5);
                     // For example, "01" and "2A" give row 0x012A = 298.
                     record.RowNumber = (ushort) ((rowNumMsb << 8) | rowNumLsb);
                     

@@ -189,8 +189,7 @@ namespace MideVik.Firmware
                 return;
             }
 
-            string[] lines = { };
-            lines = File.ReadAllLines(applicationFilePath);
+            string[] lines = File.ReadAllLines(applicationFilePath);
             HexParser applicationParser = new HexParser(lines);
             // Both files are parsed before anything is flashed, so a checksum failure throws
             // before the device is touched.
@@ -441,7 +440,7 @@ namespace MideVik.Firmware
             Logger.Debug("ProgramData");
             // The length field counts the 3-byte array/row prefix plus the payload. The row number
             // is sent little-endian even though the hex file stores it big-endian.
-            ushort datalength = (ushort)((byte)ProgramRowDataOverhead + data.Count); // datalength + rowNumber(2) + arrayId(1)
+            ushort datalength = (ushort)(ProgramRowDataOverhead + data.Count); // datalength + rowNumber(2) + arrayId(1)
             List<byte> programRowCommand = NewCommandPacket(CommandCodeEnum.ProgramRow, datalength);
             programRowCommand.Add(hexRecord.ArrayID);
             programRowCommand.Add((byte)(hexRecord.RowNumber & 0xff));
@@ -449,7 +448,7 @@ namespace MideVik.Firmware
             programRowCommand.AddRange(data);
             FinishPacket(programRowCommand);
 
-            Logger.Debug($"ProgramData length: {programRowCommand.Count()}");
+            Logger.Debug($"ProgramData length: {programRowCommand.Count}");
             await SendCommand(programRowCommand);
         }
 
@@ -489,7 +488,7 @@ namespace MideVik.Firmware
             readCharUuid = BleManager.BootloaderCommandUuid;
             readChar = false;
 
-            if (bytes.Count() >= 512)
+            if (bytes.Count >= 512)
             {
                 Logger.Debug("too big!");
             }

@@ -21,7 +21,7 @@ namespace MideVik.Pages
             Shell.SetNavBarIsVisible(this, false); // Hide navigation bar
             // This is a two-way binding to the view model's IsEnabled, so the IsEnabled writes in
             // OnAppearing and OnDisappearing also reach the view model.
-            this.SetBinding(Microsoft.Maui.Controls.VisualElement.IsEnabledProperty, new Microsoft.Maui.Controls.Binding("IsEnabled", Microsoft.Maui.Controls.BindingMode.TwoWay)); ;
+            this.SetBinding(Microsoft.Maui.Controls.VisualElement.IsEnabledProperty, new Microsoft.Maui.Controls.Binding("IsEnabled", Microsoft.Maui.Controls.BindingMode.TwoWay));
 
         }
 

@@ -320,11 +320,7 @@ namespace MideVik.Platforms.Droid.Services
                 }
 
                 // If not bonded, bond before connecting
-                bool remote = false;
-                if (IsRemote())
-                {
-                    remote = true;
-                }
+                bool remote = IsRemote();
 
                 // Only manifolds are bonded before connecting; remotes connect without pairing.
                 if (!remote && bluetoothDevice.BondState != Bond.Bonded)

@@ -42,7 +42,7 @@ namespace MideVik.Platforms.Droid.Services
                     }
                     // int.MinValue marks a missing variant, so it goes to the unexpected-type
                     // branch.
-                    int type = (int)intent.GetIntExtra(BluetoothDevice.ExtraPairingVariant, int.MinValue);
+                    int type = intent.GetIntExtra(BluetoothDevice.ExtraPairingVariant, int.MinValue);
 
                     // Variant 0 is the PIN variant; the number is used directly instead of the
                     // named constant.
