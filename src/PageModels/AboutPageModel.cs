@@ -130,9 +130,9 @@ public partial class AboutPageModel : BasePageModel
 
                     await Email.ComposeAsync(message);
                 }
-                catch (FeatureNotSupportedException fbsEx)
+                catch (FeatureNotSupportedException notSupported)
                 {
-                    await DisplayAlert("Error", fbsEx.Message, "OK");
+                    await DisplayAlert("Error", notSupported.Message, "OK");
                 }
                 catch (Exception ex)
                 {
